@@ -323,7 +323,7 @@ namespace ElneTo.UI
                 case "setSiteUrl":
                 {
                     string url = (Str(msg, "url") ?? "").Trim().TrimEnd('/');
-                    if (url.Length == 0) url = "https://app.elneto.com";
+                    if (url.Length == 0) url = SiteApiClient.DefaultSiteUrl;
                     // HTTPS only.
                     if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                         || !SiteApiClient.IsWebLink(url))
