@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security;
+using System.Threading;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ElneTo.Tests
+{
+    /// <summary>
+    /// A private machine for one test: its own HOME (Mono's HKCU registry and %LOCALAPPDATA%), HKLM
+    /// (MONO_REGISTRY_PATH) and data folder (WN_LOCAL_DIR), and the program run in it as a user would.
+    /// </summary>
+    public sealed class Sandbox : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "elneto-test-" + Guid.NewGuid().ToString("N"));
+        public string Home { get { return Path.Combine(Root, "home"); } }
+        public string Machine { get { return Path.Combine(Root, "hklm"); } }
+        public string Data { get { return Path.Combine(Root, "data"); } }
+
+        public static string ProgramExe
+        {
+            get { return typeof(ElneTo.Common.JsonHelper).Assembly.Location; }
+        }
+
+        public Sandbox()
+        {
+            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Machine);
+            Directory.CreateDirectory(Data);
+        }
+
+        public string Dir(string relative)
+        {
+            string path = Path.Combine(Root, relative);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public void Settings(string json)
+        {
+            File.WriteAllText(Path.Combine(Data, "settings.json"), json);
+        }
+
+        /// <summary>Writes registry values (name, value, ...) the way Mono keeps them: HKCU under HOME, HKLM under MONO_REGISTRY_PATH.</summary>
+        public void Registry(bool machine, string key, params string[] pairs)
+        {
+            string dir = Path.Combine(machine ? Path.Combine(Machine, "LocalMachine") : Path.Combine(Home, ".mono", "registry", "CurrentUser"),
+                                      key.Replace('\\', '/').ToLowerInvariant());
+            Directory.CreateDirectory(dir);
+            var xml = new System.Text.StringBuilder("<values>\n");
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                xml.Append("<value name=\"" + pairs[i] + "\" type=\"string\">" + SecurityElement.Escape(pairs[i + 1]) + "</value>\n");
+            }
+            File.WriteAllText(Path.Combine(dir, "values.xml"), xml + "</values>\n");
+        }
+
+        public string RegistryFile(string key)
+        {
+            return Path.Combine(Home, ".mono", "registry", "CurrentUser", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+        }
+
+        public int Run(string exe, out string output, params string[] args)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["HOME"] = Home;
+            psi.EnvironmentVariables["USER"] = Path.GetFileName(Root);   // the instance pipe is named after the user
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Machine;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["WN_LOCAL_DIR"] = Data;
+            using (Process p = Process.Start(psi))
+            {
+                var stderr = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd();
+                if (!p.WaitForExit(60000))
+                {
+                    p.Kill();
+                    throw new TimeoutException("ElneTo " + string.Join(" ", args) + " did not finish");
+                }
+                output += stderr.Result;
+                return p.ExitCode;
+            }
+        }
+
+        public int Run(out string output, params string[] args)
+        {
+            return Run(ProgramExe, out output, args);
+        }
+
+        /// <summary>A tiny program that leaves a marker file beside itself when it runs.</summary>
+        public static string MarkerProgram(string folder, string name)
+        {
+            string source = Path.Combine(folder, name + ".cs");
+            File.WriteAllText(source, "class M { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(" +
+                "System.IO.Path.GetDirectoryName(typeof(M).Assembly.Location), \"ran.txt\"), \"ran\"); } }");
+            string exe = Path.Combine(folder, name + ".exe");
+            using (Process p = Process.Start(new ProcessStartInfo("mcs", "-out:\"" + exe + "\" \"" + source + "\"") { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+            }
+            File.Delete(source);
+            return exe;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int ms = 20000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (sw.ElapsedMilliseconds > ms)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+
+    /// <summary>The site stand-in (stubs/Site) on a free 127.0.0.1 port, serving its shipped data folder.</summary>
+    public sealed class SiteServer : IDisposable
+    {
+        private readonly Process _process;
+        public readonly string Url;
+
+        public SiteServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "http://127.0.0.1:" + port;
+            string site = typeof(ElneTo.Site.Account).Assembly.Location;
+            string data = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(site), "..", "..", "..", "..", "stubs", "Site", "data"));
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + site + "\" " + port + " \"" + data + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Sandbox.WaitFor(() =>
+            {
+                try { new WebClient().DownloadString(Url + "/data/releases.json"); return true; }
+                catch (WebException) { return false; }
+            });
+        }
+
+        public string NewPairingCode()
+        {
+            string page = new WebClient().DownloadString(Url + "/?pair=companion");
+            return System.Text.RegularExpressions.Regex.Match(page, "wn_comp_[0-9a-f]{24}").Value;
+        }
+
+        public void Dispose()
+        {
+            try { _process.Kill(); } catch { }
+            _process.Dispose();
+        }
+    }
+}
