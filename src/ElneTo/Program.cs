@@ -91,6 +91,8 @@ namespace ElneTo
 
             using (var mutex = new Mutex(true, MutexName, out bool createdNew))
             {
+                // Mono keeps named mutexes inside one process: there, a running instance is told by its pipe answering.
+                if (createdNew && Type.GetType("Mono.Runtime") != null && InstanceBridge.TrySend("ping")) createdNew = false;
                 if (!createdNew && startHidden)
                 {
                     // Auto-update restarts the app over itself — give the old

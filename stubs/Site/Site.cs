@@ -6,7 +6,7 @@
 // no rate limits, state in memory (kept in <ELNETO_SITE_STATE>/state.json when that variable names a folder).
 // Data files hold relative times, turned into real ones when served: items' "ageHours" -> "timestamp"
 // (epoch ms), releases' "inDays" -> "isoDate"/"date"; an item without "url" links to this server's game page.
-// Run: mono Site.exe <port> <dataFolder>     then point settings.json "SiteUrl" at http://127.0.0.1:<port>
+// Run: mono Site.exe <port> <dataFolder>     then point settings.json "siteUrl" at http://127.0.0.1:<port>
 using System;
 using System.Collections.Generic;
 using System.Globalization;

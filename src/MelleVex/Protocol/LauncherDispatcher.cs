@@ -194,7 +194,7 @@ namespace ElneTo.Protocol
             // 4) Default install paths
             string[] defaults = new string[]
             {
-                Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"Riot Games\Riot Client\RiotClientServices.exe"),
+                Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") + "\\", @"Riot Games\Riot Client\RiotClientServices.exe"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Riot Games\Riot Client\RiotClientServices.exe"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Riot Games\Riot Client\RiotClientServices.exe")
             };
