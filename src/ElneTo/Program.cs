@@ -91,8 +91,15 @@ namespace ElneTo
 
             using (var mutex = new Mutex(true, MutexName, out bool createdNew))
             {
+                // Already running: ask it to show (--open <key> jumps straight
+                // to that in-app page instead).
+                var openIdx = Array.FindIndex(args,
+                    a => string.Equals(a, "--open", StringComparison.OrdinalIgnoreCase));
+                var openMsg = openIdx >= 0 && openIdx + 1 < args.Length
+                    ? "open:" + args[openIdx + 1].ToLowerInvariant() : "show";
+
                 // Mono keeps named mutexes inside one process: there, a running instance is told by its pipe answering.
-                if (createdNew && Type.GetType("Mono.Runtime") != null && InstanceBridge.TrySend("ping")) createdNew = false;
+                if (createdNew && !startHidden && Type.GetType("Mono.Runtime") != null && InstanceBridge.TrySend(openMsg)) return 0;
                 if (!createdNew && startHidden)
                 {
                     // Auto-update restarts the app over itself — give the old
@@ -103,13 +110,6 @@ namespace ElneTo
                 }
                 if (!createdNew)
                 {
-                    // Already running: ask it to show (--open <key> jumps straight
-                    // to that in-app page instead).
-                    var openIdx = Array.FindIndex(args,
-                        a => string.Equals(a, "--open", StringComparison.OrdinalIgnoreCase));
-                    var openMsg = openIdx >= 0 && openIdx + 1 < args.Length
-                        ? "open:" + args[openIdx + 1].ToLowerInvariant() : "show";
-
                     var startupLaunch = Array.Exists(args, a =>
                         string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
                     if (!InstanceBridge.TrySend(openMsg) && !startupLaunch)
