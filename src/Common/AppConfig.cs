@@ -79,15 +79,7 @@ namespace ElneTo.Common
 
         public void SetLauncherEnabled(string id, bool on)
         {
-            if (string.IsNullOrEmpty(id))
-            {
-                return;
-            }
-            DisabledLaunchers.RemoveAll(delegate(string l) { return string.Equals(l, id, StringComparison.OrdinalIgnoreCase); });
-            if (!on)
-            {
-                DisabledLaunchers.Add(id);
-            }
+            SetIn(DisabledLaunchers, id, !on);
         }
 
         public bool IsGameMuted(string title)
@@ -108,19 +100,11 @@ namespace ElneTo.Common
         public DateTime? GetLastPlayed(string title)
         {
             DateTime at;
-            if (!string.IsNullOrEmpty(title) && LastPlayedAt.TryGetValue(title, out at))
-            {
-                return at;
-            }
-            return null;
+            return LastPlayedAt.TryGetValue(title, out at) ? at : (DateTime?)null;
         }
 
         public void SetLastPlayed(string title, DateTime at)
         {
-            if (string.IsNullOrEmpty(title))
-            {
-                return;
-            }
             LastPlayedAt[title] = at;
             LastPlayedGameTitle = title;
         }
@@ -142,11 +126,17 @@ namespace ElneTo.Common
 
         internal static bool Contains(List<string> list, string value)
         {
-            if (list == null || string.IsNullOrEmpty(value))
-            {
-                return false;
-            }
             return list.Exists(delegate(string s) { return string.Equals(s, value, StringComparison.OrdinalIgnoreCase); });
+        }
+
+        /// <summary>Puts <paramref name="value"/> in the list (on) or takes it out (off), ignoring case.</summary>
+        internal static void SetIn(List<string> list, string value, bool on)
+        {
+            list.RemoveAll(delegate(string s) { return string.Equals(s, value, StringComparison.OrdinalIgnoreCase); });
+            if (on)
+            {
+                list.Add(value);
+            }
         }
     }
 }

@@ -11,7 +11,7 @@ namespace ElneTo.Common
     /// A small JSON reader and writer. Read: objects are Dictionary&lt;string, object&gt;, arrays List&lt;object&gt;,
     /// whole numbers int (long when too big), other numbers double, then bool, string and null.
     /// Write: dictionaries, lists, strings, numbers, bools, null, DateTime (ISO 8601) and plain objects by
-    /// their public fields and properties in camelCase.
+    /// their public fields and properties in camelCase; <see cref="Fill"/> reads such an object's fields back.
     /// </summary>
     public static class JsonHelper
     {
@@ -23,15 +23,69 @@ namespace ElneTo.Common
             {
                 return null;
             }
-            string text = json.TrimStart('\uFEFF');
-            var reader = new Reader(text);
+            var reader = new Reader(json);
             object value = reader.ReadValue();
             reader.SkipSpace();
-            if (reader.Pos < text.Length)
+            if (reader.Pos < json.Length)
             {
                 throw new FormatException("Unexpected text after the JSON value at " + reader.Pos);
             }
             return value as Dictionary<string, object>;
+        }
+
+        /// <summary>
+        /// Sets each public field of <paramref name="target"/> from the member of <paramref name="d"/> named as
+        /// <see cref="Serialize"/> names it: strings, numbers, bools, DateTime (ISO 8601), List&lt;string&gt; and
+        /// Dictionary&lt;string, DateTime&gt;. A missing or null member keeps the field's value; one that does not
+        /// convert is logged and skipped.
+        /// </summary>
+        public static void Fill(object target, Dictionary<string, object> d)
+        {
+            foreach (FieldInfo f in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                object v;
+                if (!d.TryGetValue(CamelCase(f.Name), out v) || v == null)
+                {
+                    continue;
+                }
+                try
+                {
+                    f.SetValue(target, ConvertTo(v, f.FieldType));
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn(target.GetType().Name + "." + f.Name + " could not be read, kept as it was: " + ex.Message);
+                }
+            }
+        }
+
+        private static object ConvertTo(object v, Type type)
+        {
+            Type t = Nullable.GetUnderlyingType(type) ?? type;
+            if (t == typeof(DateTime))
+            {
+                return DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
+            if (t == typeof(List<string>))
+            {
+                return ((List<object>)v).FindAll(delegate(object o) { return o != null; })
+                    .ConvertAll(delegate(object o) { return o.ToString(); });
+            }
+            if (t == typeof(Dictionary<string, DateTime>))
+            {
+                var map = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, object> kv in (Dictionary<string, object>)v)
+                {
+                    map[kv.Key] = (DateTime)ConvertTo(kv.Value, typeof(DateTime));
+                }
+                return map;
+            }
+            return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
+        }
+
+        private static string CamelCase(string name)
+        {
+            return char.ToLowerInvariant(name[0]) + name.Substring(1);
         }
 
         public static string Serialize(object value)
@@ -127,7 +181,7 @@ namespace ElneTo.Common
                         sb.Append(',');
                     }
                     first = false;
-                    WriteString(sb, char.ToLowerInvariant(m.Name[0]) + m.Name.Substring(1));
+                    WriteString(sb, CamelCase(m.Name));
                     sb.Append(':');
                     Write(sb, v);
                 }
@@ -148,7 +202,7 @@ namespace ElneTo.Common
                     case '\r': sb.Append("\\r"); break;
                     case '\t': sb.Append("\\t"); break;
                     default:
-                        if (c < ' ' || c == '\u2028' || c == '\u2029')
+                        if (c < ' ')
                         {
                             sb.Append("\\u").Append(((int)c).ToString("x4"));
                         }

@@ -12,17 +12,7 @@ namespace ElneTo.Common
 
         public static string LogFilePath
         {
-            get
-            {
-                try
-                {
-                    return Path.Combine(WebHost.LocalRoot, "elneto.log");
-                }
-                catch
-                {
-                    return null;
-                }
-            }
+            get { return Path.Combine(WebHost.LocalRoot, "elneto.log"); }
         }
 
         public static void Info(string msg)
@@ -45,10 +35,6 @@ namespace ElneTo.Common
             try
             {
                 string path = LogFilePath;
-                if (path == null)
-                {
-                    return;
-                }
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
                               + " " + level + " " + msg + Environment.NewLine;
                 lock (Sync)

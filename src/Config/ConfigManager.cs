@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using System.Reflection;
 using ElneTo.Common;
 using ElneTo.Network;
 using ElneTo.Setup;
@@ -42,62 +40,15 @@ namespace ElneTo.Config
             {
                 return cfg;
             }
-            Dictionary<string, object> d;
             try
             {
-                d = JsonHelper.DeserializeObject(File.ReadAllText(SettingsPath));
+                JsonHelper.Fill(cfg, JsonHelper.DeserializeObject(File.ReadAllText(SettingsPath)));
             }
             catch (Exception ex)
             {
                 Logger.Warn("settings.json could not be read, using the defaults: " + ex.Message);
-                return cfg;
-            }
-            if (d == null)
-            {
-                Logger.Warn("settings.json holds no settings, using the defaults.");
-                return cfg;
-            }
-            foreach (FieldInfo f in typeof(AppConfig).GetFields(BindingFlags.Public | BindingFlags.Instance))
-            {
-                object v;
-                if (!d.TryGetValue(char.ToLowerInvariant(f.Name[0]) + f.Name.Substring(1), out v) || v == null)
-                {
-                    continue;
-                }
-                try
-                {
-                    f.SetValue(cfg, ConvertTo(v, f.FieldType));
-                }
-                catch (Exception ex)
-                {
-                    Logger.Warn("Setting " + f.Name + " could not be read, using the default: " + ex.Message);
-                }
             }
             return cfg;
-        }
-
-        private static object ConvertTo(object v, Type type)
-        {
-            Type t = Nullable.GetUnderlyingType(type) ?? type;
-            if (t == typeof(DateTime))
-            {
-                return DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            }
-            if (t == typeof(List<string>))
-            {
-                return ((List<object>)v).FindAll(delegate(object o) { return o != null; })
-                    .ConvertAll(delegate(object o) { return o.ToString(); });
-            }
-            if (t == typeof(Dictionary<string, DateTime>))
-            {
-                var map = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-                foreach (KeyValuePair<string, object> kv in (Dictionary<string, object>)v)
-                {
-                    map[kv.Key] = (DateTime)ConvertTo(kv.Value, typeof(DateTime));
-                }
-                return map;
-            }
-            return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
         }
 
         public void Save()
@@ -107,10 +58,7 @@ namespace ElneTo.Config
                 try
                 {
                     Directory.CreateDirectory(DataFolder);
-                    string tmp = SettingsPath + ".tmp";
-                    File.WriteAllText(tmp, JsonHelper.Serialize(Current));
-                    File.Copy(tmp, SettingsPath, true);
-                    File.Delete(tmp);
+                    File.WriteAllText(SettingsPath, JsonHelper.Serialize(Current));
                 }
                 catch (Exception ex)
                 {
@@ -121,10 +69,6 @@ namespace ElneTo.Config
 
         public void RecordSync(SyncResponse resp)
         {
-            if (resp == null)
-            {
-                return;
-            }
             Current.LastSyncAt = DateTime.Now;
             Current.LastSyncOk = resp.Ok;
             Current.LastSyncMessage = resp.Message;
@@ -134,12 +78,7 @@ namespace ElneTo.Config
 
         public bool IsStorySeen(NewsStory story)
         {
-            if (story == null)
-            {
-                return false;
-            }
-            return (story.TimestampMs > 0 && story.TimestampMs <= Current.HeadlinesSeenUpTo)
-                   || AppConfig.Contains(Current.SeenStoryUrls, story.Url);
+            return story.Timestamp <= Current.HeadlinesSeenUpTo || AppConfig.Contains(Current.SeenStoryUrls, story.Url);
         }
 
         public void MarkStoryAsSeen(string url)
@@ -173,25 +112,25 @@ namespace ElneTo.Config
 
         public void SetGameMuted(string title, bool muted)
         {
-            SetIn(Current.MutedGames, title, muted);
+            AppConfig.SetIn(Current.MutedGames, title, muted);
             Save();
         }
 
         public void SetGameIgnored(string title, bool ignored)
         {
-            SetIn(Current.IgnoredGames, title, ignored);
+            AppConfig.SetIn(Current.IgnoredGames, title, ignored);
             Save();
         }
 
         public void TogglePin(string title)
         {
-            SetIn(Current.PinnedGames, title, !Current.IsGamePinned(title));
+            AppConfig.SetIn(Current.PinnedGames, title, !Current.IsGamePinned(title));
             Save();
         }
 
         public void SetPanelSize(string size)
         {
-            Current.PanelSize = size == "compact" || size == "wide" || size == "large" ? size : "normal";
+            Current.PanelSize = size;
             Save();
         }
 
@@ -253,23 +192,10 @@ namespace ElneTo.Config
             }
         }
 
-        private static void SetIn(List<string> list, string title, bool on)
-        {
-            if (string.IsNullOrEmpty(title))
-            {
-                return;
-            }
-            list.RemoveAll(delegate(string s) { return string.Equals(s, title, StringComparison.OrdinalIgnoreCase); });
-            if (on)
-            {
-                list.Add(title);
-            }
-        }
-
         // Adds a value to a remembered list (oldest dropped past the cap); false when nothing changed.
         private static bool Remember(List<string> list, string value)
         {
-            if (string.IsNullOrEmpty(value) || AppConfig.Contains(list, value))
+            if (AppConfig.Contains(list, value))
             {
                 return false;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using ElneTo.Common;
@@ -23,8 +24,8 @@ namespace ElneTo.Network
         private readonly string _file;
 
         // The site's files as last fetched, by key: re-parsed whenever the snapshot is rebuilt.
-        private Dictionary<string, Dictionary<string, object>> _news = new Dictionary<string, Dictionary<string, object>>();
-        private Dictionary<string, Dictionary<string, object>> _patches = new Dictionary<string, Dictionary<string, object>>();
+        private Dictionary<string, object> _news = new Dictionary<string, object>();
+        private Dictionary<string, object> _patches = new Dictionary<string, object>();
         private Dictionary<string, object> _releases;
         private DateTime? _refreshedAt;
         private bool _offline;
@@ -117,45 +118,45 @@ namespace ElneTo.Network
             }
             RaiseChanged();
 
-            var news = new Dictionary<string, Dictionary<string, object>>();
-            var patches = new Dictionary<string, Dictionary<string, object>>();
-            Dictionary<string, object> releases = null;
+            var news = new Dictionary<string, object>();
+            var patches = new Dictionary<string, object>();
             bool reached = false;
             var keys = new HashSet<string>();
-            try
+            string site = _config.Current.SiteUrl;
+            foreach (DetectedGame g in library)
             {
-                string site = _config.Current.SiteUrl;
-                foreach (DetectedGame g in library)
-                {
-                    string key = g != null ? SiteKeys.KeyForTitle(g.Title) : null;
-                    if (key == null || !keys.Add(key)) continue;
-                    var n = _client.FetchDataFile(site, key + ".json");
-                    if (n != null) { news[key] = n; reached = true; }
-                    var p = _client.FetchDataFile(site, key + "-patches.json");
-                    if (p != null) { patches[key] = p; reached = true; }
-                }
-                releases = _client.FetchDataFile(site, "releases.json");
-                if (releases != null) reached = true;
+                string key = SiteKeys.KeyForTitle(g.Title);
+                if (key == null || !keys.Add(key)) continue;
+                var n = _client.FetchDataFile(site, key + ".json");
+                if (n != null) { news[key] = n; reached = true; }
+                var p = _client.FetchDataFile(site, key + "-patches.json");
+                if (p != null) { patches[key] = p; reached = true; }
             }
-            finally
+            Dictionary<string, object> releases = _client.FetchDataFile(site, "releases.json");
+            if (releases != null) reached = true;
+
+            lock (_lock)
             {
-                lock (_lock)
+                // A file that didn't come keeps its last copy, so one failed request doesn't blank a game.
+                foreach (var kv in news) _news[kv.Key] = kv.Value;
+                foreach (var kv in patches) _patches[kv.Key] = kv.Value;
+                if (releases != null) _releases = releases;
+                if (reached)
                 {
-                    // A file that didn't come keeps its last copy, so one failed request doesn't blank a game.
-                    foreach (var kv in news) _news[kv.Key] = kv.Value;
-                    foreach (var kv in patches) _patches[kv.Key] = kv.Value;
-                    if (releases != null) _releases = releases;
-                    if (reached)
+                    // Games no longer in the library drop out of the saved copy.
+                    foreach (string key in new List<string>(_news.Keys))
                     {
-                        // Games no longer in the library drop out of the saved copy.
-                        foreach (string key in new List<string>(_news.Keys)) if (!keys.Contains(key)) _news.Remove(key);
-                        foreach (string key in new List<string>(_patches.Keys)) if (!keys.Contains(key)) _patches.Remove(key);
-                        _refreshedAt = DateTime.Now;
+                        if (!keys.Contains(key)) _news.Remove(key);
                     }
-                    _offline = !reached;
-                    _refreshing = false;
-                    _current = Build();
+                    foreach (string key in new List<string>(_patches.Keys))
+                    {
+                        if (!keys.Contains(key)) _patches.Remove(key);
+                    }
+                    _refreshedAt = DateTime.Now;
                 }
+                _offline = !reached;
+                _refreshing = false;
+                _current = Build();
             }
             if (reached) Save();
             Logger.Info("News refreshed: " + news.Count + " news and " + patches.Count + " patch files" +
@@ -166,13 +167,10 @@ namespace ElneTo.Network
         /// <summary>Headlines not read yet (read one by one, or all up to HeadlinesSeenUpTo); muted games don't count.</summary>
         public int UnreadCount()
         {
-            AppConfig cfg = _config.Current;
             int count = 0;
             foreach (NewsStory s in Current.Headlines)
             {
-                if (_config.IsStorySeen(s)) continue;
-                if (!string.IsNullOrEmpty(s.GameTitle) && cfg.IsGameMuted(s.GameTitle)) continue;
-                count++;
+                if (!_config.IsStorySeen(s) && !_config.Current.IsGameMuted(s.GameTitle)) count++;
             }
             return count;
         }
@@ -248,22 +246,24 @@ namespace ElneTo.Network
             var seenUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (DetectedGame g in _library)
             {
-                string key = g != null ? SiteKeys.KeyForTitle(g.Title) : null;
+                string key = SiteKeys.KeyForTitle(g.Title);
                 if (key == null || !keys.Add(key)) continue;
                 var stories = new List<NewsStory>();
-                Dictionary<string, object> file;
+                object file;
                 if (_patches.TryGetValue(key, out file))
                 {
-                    snap.PatchesByKey[key] = SiteApiClient.ParseStories(file, true, g.Title);
+                    snap.PatchesByKey[key] = SiteApiClient.ParseStories(file as Dictionary<string, object>, true, g.Title);
                     stories.AddRange(snap.PatchesByKey[key]);
                 }
                 if (_news.TryGetValue(key, out file))
                 {
-                    snap.NewsByKey[key] = SiteApiClient.ParseStories(file, false, g.Title);
+                    snap.NewsByKey[key] = SiteApiClient.ParseStories(file as Dictionary<string, object>, false, g.Title);
                     stories.AddRange(snap.NewsByKey[key]);
                 }
                 foreach (NewsStory s in stories)
+                {
                     if (seenUrls.Add(s.Url)) snap.Headlines.Add(s);
+                }
             }
             snap.Headlines.Sort((a, b) => b.Timestamp.CompareTo(a.Timestamp));
             snap.Releases = _client.ParseReleaseReminders(_releases, ReleaseDays);
@@ -272,29 +272,16 @@ namespace ElneTo.Network
 
         private void Load()
         {
+            if (!File.Exists(_file)) return;
             try
             {
-                if (!File.Exists(_file)) return;
                 Dictionary<string, object> d = JsonHelper.DeserializeObject(File.ReadAllText(_file));
-                object v;
-                if (d.TryGetValue("refreshedAt", out v) && v != null)
-                    _refreshedAt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(Convert.ToInt64(v)).ToLocalTime();
-                _news = Files(d, "news");
-                _patches = Files(d, "patches");
-                _releases = d.TryGetValue("releases", out v) ? v as Dictionary<string, object> : null;
+                _refreshedAt = DateTime.Parse((string)d["refreshedAt"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                _news = (Dictionary<string, object>)d["news"];
+                _patches = (Dictionary<string, object>)d["patches"];
+                _releases = (Dictionary<string, object>)d["releases"];
             }
             catch (Exception ex) { Logger.Warn("News cache unreadable, starting empty: " + ex.Message); }
-        }
-
-        private static Dictionary<string, Dictionary<string, object>> Files(Dictionary<string, object> d, string name)
-        {
-            var files = new Dictionary<string, Dictionary<string, object>>();
-            object v;
-            var all = d.TryGetValue(name, out v) ? v as Dictionary<string, object> : null;
-            if (all != null)
-                foreach (var kv in all)
-                    if (kv.Value is Dictionary<string, object>) files[kv.Key] = (Dictionary<string, object>)kv.Value;
-            return files;
         }
 
         private void Save()
@@ -304,15 +291,11 @@ namespace ElneTo.Network
                 string json;
                 lock (_lock)
                 {
-                    var news = new Dictionary<string, object>();
-                    foreach (var kv in _news) news[kv.Key] = kv.Value;
-                    var patches = new Dictionary<string, object>();
-                    foreach (var kv in _patches) patches[kv.Key] = kv.Value;
                     json = JsonHelper.Serialize(new Dictionary<string, object>
                     {
-                        { "refreshedAt", (long)(_refreshedAt.Value.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds },
-                        { "news", news },
-                        { "patches", patches },
+                        { "refreshedAt", _refreshedAt },
+                        { "news", _news },
+                        { "patches", _patches },
                         { "releases", _releases },
                     });
                 }

@@ -72,7 +72,6 @@ namespace ElneTo.Network
         /// <summary>The site key of a game the site keeps files for, else null.</summary>
         public static string KeyForTitle(string title)
         {
-            if (string.IsNullOrEmpty(title)) return null;
             string t = Regex.Replace(title.ToLowerInvariant(), @"[^\p{L}\p{N}]+", " ").Trim();
             for (int i = 0; i < KeyPatterns.Length; i++)
             {
@@ -93,20 +92,20 @@ namespace ElneTo.Network
         /// <summary>True when a headline reads like patch notes (patch, hotfix, update, changelog, a version number...).</summary>
         public static bool LooksLikePatchNotes(string title)
         {
-            return !string.IsNullOrEmpty(title) && PatchWords.IsMatch(title);
+            return PatchWords.IsMatch(title);
         }
 
         /// <summary>True when the site's game page shows this headline from a news file (it drops deals, guides, leaks).</summary>
         public static bool PageKeepsHeadline(string title)
         {
-            return !string.IsNullOrEmpty(title) && !PageDrops.IsMatch(title);
+            return !PageDrops.IsMatch(title);
         }
 
         /// <summary>The site's page for one game.</summary>
         public static string GamePageUrl(string site, string title)
         {
             string baseUrl = (string.IsNullOrEmpty(site) ? SiteApiClient.DefaultSiteUrl : site).TrimEnd('/');
-            return baseUrl + "/?game=" + Uri.EscapeDataString(title ?? "");
+            return baseUrl + "/?game=" + Uri.EscapeDataString(title);
         }
     }
 }

@@ -27,12 +27,15 @@ namespace ElneTo.Network
             lock (Lock)
             {
                 _file = Path.Combine(dataFolder, "steam-art.json");
-                Known.Clear();
                 try
                 {
                     if (File.Exists(_file))
+                    {
                         foreach (var kv in JsonHelper.DeserializeObject(File.ReadAllText(_file)))
-                            if (kv.Value is bool) Known[kv.Key] = (bool)kv.Value;
+                        {
+                            Known[kv.Key] = (bool)kv.Value;
+                        }
+                    }
                 }
                 catch (Exception ex) { Logger.Warn("Steam art list unreadable: " + ex.Message); }
             }
@@ -87,16 +90,11 @@ namespace ElneTo.Network
             lock (Lock)
             {
                 Known[appId] = exists;
-                if (_file != null)
+                try
                 {
-                    try
-                    {
-                        var all = new Dictionary<string, object>();
-                        foreach (var kv in Known) all[kv.Key] = kv.Value;
-                        File.WriteAllText(_file, JsonHelper.Serialize(all));
-                    }
-                    catch (Exception ex) { Logger.Warn("Steam art list not saved: " + ex.Message); }
+                    File.WriteAllText(_file, JsonHelper.Serialize(Known));
                 }
+                catch (Exception ex) { Logger.Warn("Steam art list not saved: " + ex.Message); }
             }
             return exists;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using ElneTo.Common;
 
@@ -21,45 +20,10 @@ namespace ElneTo.Scanner
             }
             try
             {
-                Dictionary<string, object> root = JsonHelper.DeserializeObject(File.ReadAllText(path));
-                object list;
-                if (root == null || !root.TryGetValue("games", out list) || !(list is List<object>))
+                foreach (object o in (List<object>)JsonHelper.DeserializeObject(File.ReadAllText(path))["games"])
                 {
-                    return games;
-                }
-                foreach (object o in (List<object>)list)
-                {
-                    var d = o as Dictionary<string, object>;
-                    if (d == null || Str(d, "title") == null)
-                    {
-                        continue;
-                    }
-                    var g = new DetectedGame
-                    {
-                        Id = Str(d, "id"),
-                        Title = Str(d, "title"),
-                        Launcher = Str(d, "launcher"),
-                        AppId = Str(d, "appId"),
-                        InstallPath = Str(d, "installPath"),
-                        ExecutablePath = Str(d, "executablePath"),
-                        LaunchUri = Str(d, "launchUri")
-                    };
-                    string lastPlayed = Str(d, "lastPlayed");
-                    if (lastPlayed != null)
-                    {
-                        g.LastPlayed = DateTime.Parse(lastPlayed, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                    }
-                    object procs;
-                    if (d.TryGetValue("processNames", out procs) && procs is List<object>)
-                    {
-                        foreach (object p in (List<object>)procs)
-                        {
-                            if (p != null)
-                            {
-                                g.ProcessNames.Add(p.ToString());
-                            }
-                        }
-                    }
+                    var g = new DetectedGame();
+                    JsonHelper.Fill(g, (Dictionary<string, object>)o);
                     games.Add(g);
                 }
             }
@@ -75,22 +39,13 @@ namespace ElneTo.Scanner
             try
             {
                 Directory.CreateDirectory(folder);
-                string path = Path.Combine(folder, FileName);
-                string tmp = path + ".tmp";
-                File.WriteAllText(tmp, JsonHelper.Serialize(new Dictionary<string, object> { { "games", games } }));
-                File.Copy(tmp, path, true);
-                File.Delete(tmp);
+                File.WriteAllText(Path.Combine(folder, FileName),
+                                  JsonHelper.Serialize(new Dictionary<string, object> { { "games", games } }));
             }
             catch (Exception ex)
             {
                 Logger.Warn("Could not store the library: " + ex.Message);
             }
-        }
-
-        private static string Str(Dictionary<string, object> d, string key)
-        {
-            object v;
-            return d.TryGetValue(key, out v) && v != null ? v.ToString() : null;
         }
     }
 }

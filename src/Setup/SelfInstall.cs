@@ -15,7 +15,7 @@ namespace ElneTo.Setup
         /// <summary>True when the installer's uninstaller (unins000.exe) sits beside the exe.</summary>
         public static bool IsRunningInstalled
         {
-            get { return File.Exists(Path.Combine(Path.GetDirectoryName(CurrentExe) ?? "", "unins000.exe")); }
+            get { return File.Exists(Path.Combine(Path.GetDirectoryName(CurrentExe), "unins000.exe")); }
         }
     }
 }

@@ -2,16 +2,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind
     {
-        Deny,
-        Allow,
-        DenyCors
+        Allow
     }
 
     public class CoreWebView2EnvironmentOptions
@@ -31,9 +28,8 @@ namespace Microsoft.Web.WebView2.Core
             return typeof(CoreWebView2Environment).Assembly.GetName().Version.ToString();
         }
 
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
-                                                                string userDataFolder = null,
-                                                                CoreWebView2EnvironmentOptions options = null)
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder,
+                                                                CoreWebView2EnvironmentOptions options)
         {
             return Task.FromResult(new CoreWebView2Environment());
         }
@@ -109,15 +105,5 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         public string WebMessageAsJson { get; private set; }
-
-        // Like the real one: the posted string, or ArgumentException when the page posted something else.
-        public string TryGetWebMessageAsString()
-        {
-            if (WebMessageAsJson.Length < 2 || !WebMessageAsJson.StartsWith("\"", StringComparison.Ordinal))
-            {
-                throw new ArgumentException("The web message is not a string.");
-            }
-            return Regex.Unescape(WebMessageAsJson.Substring(1, WebMessageAsJson.Length - 2));
-        }
     }
 }

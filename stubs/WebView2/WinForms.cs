@@ -29,7 +29,7 @@ namespace Microsoft.Web.WebView2.WinForms
             set { BackColor = value; }
         }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             var unused = Handle;   // the real control hosts the browser in its own window
             if (CoreWebView2 == null)

@@ -200,7 +200,10 @@ namespace ElneTo.UI
                     // Only safe web links are opened
                     var url = Str(msg, "url");
                     if (!string.IsNullOrEmpty(url) && SiteApiClient.IsWebLink(url))
+                    {
                         OpenWebLink(url);
+                        app.MarkStorySeen(url);
+                    }
                     break;
                 }
                 case "updateGame":

@@ -15,7 +15,7 @@ namespace ElneTo.UI
                 {
                     { "key", d.Encode() },
                     { "kind", HardwareScanner.KindLabel(d.Kind) },
-                    { "brand", d.Brand == "" ? "" : HardwareScanner.DisplayName(d.Brand) },
+                    { "brand", HardwareScanner.DisplayName(d.Brand) },
                     { "name", d.Name },
                     { "version", d.Version },
                     { "date", d.Date }

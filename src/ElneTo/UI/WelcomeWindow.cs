@@ -20,9 +20,7 @@ namespace ElneTo.UI
                 { "theme", app.ThemeName() },
                 { "colorTheme", cfg.ColorTheme ?? "cyber-blue" },
                 { "fontId", cfg.FontId ?? "geist" },
-                { "version", App.Version },
-                { "syncing", app.Syncing },
-                { "gameCount", app.Library.Count }
+                { "version", App.Version }
             };
         }
 

@@ -21,18 +21,16 @@ namespace ElneTo.Protocol
         private const string LaunchPrefix = Scheme + "://launch/";
 
         // Exactly the launch links the scanners build; nothing else is ever handed to the shell.
-        private static readonly Regex[] AllowedLaunchLinks = new Regex[]
-        {
-            new Regex(@"^steam://rungameid/\d+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^com\.epicgames\.launcher://apps/[A-Za-z0-9._%:\-]+\?action=launch&silent=true$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^com\.epicgames\.launcher://$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^goggalaxy://openGameView/[A-Za-z0-9]+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^battlenet://[A-Za-z0-9_]+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^riotclient://rso-auth/\?product=[A-Za-z0-9._\-]+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^uplay://launch/\d+/0$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^origin2://game/launch\?offerId=[A-Za-z0-9._:%\-]+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            new Regex(@"^ms-gamepass://$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
-        };
+        private static readonly Regex AllowedLaunchLink = new Regex("^(?:" + string.Join("|",
+            @"steam://rungameid/\d+",
+            @"com\.epicgames\.launcher://apps/[A-Za-z0-9._%:\-]+\?action=launch&silent=true",
+            @"com\.epicgames\.launcher://",
+            @"goggalaxy://openGameView/[A-Za-z0-9]+",
+            @"battlenet://[A-Za-z0-9_]+",
+            @"riotclient://rso-auth/\?product=[A-Za-z0-9._\-]+",
+            @"uplay://launch/\d+/0",
+            @"origin2://game/launch\?offerId=[A-Za-z0-9._:%\-]+",
+            @"ms-gamepass://") + ")$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         private static string CommandFor(string exe)
         {
@@ -92,18 +90,11 @@ namespace ElneTo.Protocol
         public static LaunchResult Handle(string uri, List<DetectedGame> library)
         {
             string key = null;
-            if (uri != null && uri.Length <= 300 && uri.StartsWith(LaunchPrefix, StringComparison.OrdinalIgnoreCase))
+            if (uri.StartsWith(LaunchPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 string rest = uri.Substring(LaunchPrefix.Length);
                 int query = rest.IndexOfAny(new[] { '?', '#' });
-                try
-                {
-                    key = Uri.UnescapeDataString((query >= 0 ? rest.Substring(0, query) : rest).Trim('/')).Trim();
-                }
-                catch (UriFormatException)
-                {
-                    key = null;
-                }
+                key = Uri.UnescapeDataString((query >= 0 ? rest.Substring(0, query) : rest).Trim('/')).Trim();
             }
             if (string.IsNullOrEmpty(key))
             {
@@ -122,27 +113,13 @@ namespace ElneTo.Protocol
         /// <summary>The library game whose Id is <paramref name="key"/>, else the one with that title.</summary>
         public static DetectedGame ResolveGame(List<DetectedGame> library, string key)
         {
-            if (library == null || string.IsNullOrEmpty(key))
-            {
-                return null;
-            }
-            DetectedGame byId = library.Find(delegate(DetectedGame g)
-            {
-                return g != null && string.Equals(g.Id, key, StringComparison.OrdinalIgnoreCase);
-            });
-            return byId ?? library.Find(delegate(DetectedGame g)
-            {
-                return g != null && string.Equals(g.Title, key, StringComparison.OrdinalIgnoreCase);
-            });
+            return library.Find(delegate(DetectedGame g) { return string.Equals(g.Id, key, StringComparison.OrdinalIgnoreCase); })
+                   ?? library.Find(delegate(DetectedGame g) { return string.Equals(g.Title, key, StringComparison.OrdinalIgnoreCase); });
         }
 
         /// <summary>Starts a game through its launcher link, or its own exe when it has no launcher.</summary>
         public static LaunchResult LaunchFromApp(DetectedGame game)
         {
-            if (game == null)
-            {
-                return LaunchResult.Fail(null, "No game picked.");
-            }
             bool viaLink = IsValidLauncherUri(game.LaunchUri);
             if (!viaLink && !HasExe(game))
             {
@@ -176,19 +153,15 @@ namespace ElneTo.Protocol
 
         public static bool CanLaunch(DetectedGame game)
         {
-            return game != null && (IsValidLauncherUri(game.LaunchUri) || HasExe(game));
+            return IsValidLauncherUri(game.LaunchUri) || HasExe(game);
         }
 
         /// <summary>True when <paramref name="running"/> is <paramref name="game"/> (same Id, else same title).</summary>
         public static bool IsGamePlaying(DetectedGame running, DetectedGame game)
         {
-            if (running == null || game == null)
+            if (running == null)
             {
                 return false;
-            }
-            if (ReferenceEquals(running, game))
-            {
-                return true;
             }
             if (!string.IsNullOrEmpty(running.Id) && !string.IsNullOrEmpty(game.Id))
             {
@@ -200,7 +173,7 @@ namespace ElneTo.Protocol
         /// <summary>True only for a launch link of the exact shape a scanner builds.</summary>
         public static bool IsValidLauncherUri(string uri)
         {
-            if (string.IsNullOrEmpty(uri) || uri.Length > 300)
+            if (string.IsNullOrEmpty(uri))
             {
                 return false;
             }
@@ -211,21 +184,12 @@ namespace ElneTo.Protocol
                     return false;
                 }
             }
-            foreach (Regex allowed in AllowedLaunchLinks)
-            {
-                if (allowed.IsMatch(uri))
-                {
-                    return true;
-                }
-            }
-            return false;
+            return AllowedLaunchLink.IsMatch(uri);
         }
 
         private static bool HasExe(DetectedGame game)
         {
-            return !string.IsNullOrEmpty(game.ExecutablePath)
-                   && game.ExecutablePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-                   && File.Exists(game.ExecutablePath);
+            return !string.IsNullOrEmpty(game.ExecutablePath) && File.Exists(game.ExecutablePath);
         }
     }
 }
