@@ -136,7 +136,7 @@ function updateRow(u)
 function sinceRow(r)
 {
     return '<div class="row"><div class="grow"><b>' + esc(r.title) + '</b><div class="dim">' + plural(r.patches, 'patch', 'patches') +
-        ' · ' + plural(r.articles, 'article') + ' · played ' + ago(r.lastPlayed) + '</div></div>' + btn('Open', 'openDigest', { game: r.title }) + '</div>';
+        ' · ' + plural(r.articles, 'article') + (r.lastPlayed ? ' · played ' + ago(r.lastPlayed) : ' · first time here') + '</div></div>' + btn('Open', 'openDigest', { game: r.title }) + '</div>';
 }
 
 function releaseRow(r)

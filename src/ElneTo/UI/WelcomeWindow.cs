@@ -20,7 +20,9 @@ namespace ElneTo.UI
                 { "theme", app.ThemeName() },
                 { "colorTheme", cfg.ColorTheme ?? "cyber-blue" },
                 { "fontId", cfg.FontId ?? "geist" },
-                { "version", App.Version }
+                { "version", App.Version },
+                { "syncing", app.Syncing },
+                { "gameCount", app.Library.Count }
             };
         }
 
