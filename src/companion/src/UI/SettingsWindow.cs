@@ -425,6 +425,7 @@ namespace ElneTo.UI
                     cfg.HardwareBrands = new List<string>();
                     cfg.HardwareDevices = new List<string>();
                     cfg.HardwareScannedAt = null;
+                    HardwareScanner.LastDevices = null;
                     app.Config.Save();
                     break;
 
