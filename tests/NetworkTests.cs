@@ -67,58 +67,49 @@ namespace ElneTo.Tests
             using (var site = new SiteServer())
             using (var box = new Sandbox())
             {
-                string before = Environment.GetEnvironmentVariable("WN_LOCAL_DIR");
-                Environment.SetEnvironmentVariable("WN_LOCAL_DIR", box.Data);
-                try
+                box.Settings("{\"siteUrl\":" + JsonHelper.Serialize(site.Url) + "}");
+                var config = new ConfigManager();
+                var cs2 = new DetectedGame { Id = "steam-730", Title = "Counter-Strike 2", Launcher = "steam", AppId = "730" };
+                var celeste = new DetectedGame { Id = "custom-celeste", Title = "Celeste", Launcher = "custom" };
+                config.Current.SetLastPlayed(cs2.Title, DateTime.Now.AddHours(-100));
+                config.Current.HeadlinesSeenUpTo = 1;
+                config.Save();
+
+                using (var news = new NewsCache(config, new SiteApiClient()))
                 {
-                    box.Settings("{\"siteUrl\":" + JsonHelper.Serialize(site.Url) + "}");
-                    var config = new ConfigManager();
-                    var cs2 = new DetectedGame { Id = "steam-730", Title = "Counter-Strike 2", Launcher = "steam", AppId = "730" };
-                    var celeste = new DetectedGame { Id = "custom-celeste", Title = "Celeste", Launcher = "custom" };
-                    config.Current.SetLastPlayed(cs2.Title, DateTime.Now.AddHours(-100));
-                    config.Current.HeadlinesSeenUpTo = 1;
-                    config.Save();
+                    news.SetLibrary(new List<DetectedGame> { cs2, celeste });
+                    int changes = 0;
+                    news.Changed += () => changes++;
+                    news.Refresh(true);
+                    Assert.True(Sandbox.WaitFor(() => news.Current.RefreshedAt.HasValue && !news.Current.Refreshing));
 
-                    using (var news = new NewsCache(config, new SiteApiClient()))
-                    {
-                        news.SetLibrary(new List<DetectedGame> { cs2, celeste });
-                        int changes = 0;
-                        news.Changed += () => changes++;
-                        news.Refresh(true);
-                        Assert.True(Sandbox.WaitFor(() => news.Current.RefreshedAt.HasValue && !news.Current.Refreshing));
+                    // Since last played (100 h): one patch (30 h) and two articles (20 h, 54 h); the settings guide is left out.
+                    GameDigest digest = news.DigestFromCache(cs2);
+                    Assert.True(digest.HasSiteFile);
+                    Assert.Equal(1, digest.PatchCount);
+                    Assert.Equal(2, digest.ArticleCount);
+                    Assert.Equal(3, digest.Total);
+                    Assert.True(news.DigestFromCache(celeste).PatchCount == 0 && !news.DigestFromCache(celeste).HasSiteFile);
 
-                        // Since last played (100 h): one patch (30 h) and two articles (20 h, 54 h); the settings guide is left out.
-                        GameDigest digest = news.DigestFromCache(cs2);
-                        Assert.True(digest.HasSiteFile);
-                        Assert.Equal(1, digest.PatchCount);
-                        Assert.Equal(2, digest.ArticleCount);
-                        Assert.Equal(3, digest.Total);
-                        Assert.True(news.DigestFromCache(celeste).PatchCount == 0 && !news.DigestFromCache(celeste).HasSiteFile);
+                    List<NewsStory> headlines = news.Current.Headlines;
+                    Assert.Equal(5, headlines.Count);
+                    for (int i = 1; i < headlines.Count; i++)
+                        Assert.True(headlines[i - 1].TimestampMs >= headlines[i].TimestampMs);
+                    Assert.Equal(5, news.UnreadCount());
+                    config.MarkStoryAsSeen(headlines[0].Url);
+                    Assert.Equal(4, news.UnreadCount());
+                    config.SetGameMuted(cs2.Title, true);
+                    Assert.Equal(0, news.UnreadCount());
+                    Assert.True(changes >= 2);
 
-                        List<NewsStory> headlines = news.Current.Headlines;
-                        Assert.Equal(5, headlines.Count);
-                        for (int i = 1; i < headlines.Count; i++)
-                            Assert.True(headlines[i - 1].TimestampMs >= headlines[i].TimestampMs);
-                        Assert.Equal(5, news.UnreadCount());
-                        config.MarkStoryAsSeen(headlines[0].Url);
-                        Assert.Equal(4, news.UnreadCount());
-                        config.SetGameMuted(cs2.Title, true);
-                        Assert.Equal(0, news.UnreadCount());
-                        Assert.True(changes >= 2);
-
-                        Assert.NotEmpty(news.Current.Releases);
-                        Assert.True(File.Exists(Path.Combine(box.Data, "news-cache.json")));
-                    }
-                    // Kept for the next start and for offline use.
-                    using (var saved = new NewsCache(config, new SiteApiClient()))
-                    {
-                        saved.SetLibrary(new List<DetectedGame> { cs2, celeste });
-                        Assert.Equal(5, saved.Current.Headlines.Count);
-                    }
+                    Assert.NotEmpty(news.Current.Releases);
+                    Assert.True(File.Exists(Path.Combine(box.Data, "news-cache.json")));
                 }
-                finally
+                // Kept for the next start and for offline use.
+                using (var saved = new NewsCache(config, new SiteApiClient()))
                 {
-                    Environment.SetEnvironmentVariable("WN_LOCAL_DIR", before);
+                    saved.SetLibrary(new List<DetectedGame> { cs2, celeste });
+                    Assert.Equal(5, saved.Current.Headlines.Count);
                 }
             }
         }

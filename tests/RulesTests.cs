@@ -41,33 +41,24 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                string before = Environment.GetEnvironmentVariable("WN_LOCAL_DIR");
-                Environment.SetEnvironmentVariable("WN_LOCAL_DIR", box.Data);
-                try
-                {
-                    var cfg = new ConfigManager();
-                    cfg.Current.Token = "wn_comp_0123456789abcdef01234567";
-                    cfg.Current.CustomScanFolders.Add("/games");
-                    cfg.Current.SetLastPlayed("Celeste", new DateTime(2026, 12, 1, 20, 30, 0));
-                    cfg.SetGameMuted("VALORANT", true);
+                var cfg = new ConfigManager();
+                cfg.Current.Token = "wn_comp_0123456789abcdef01234567";
+                cfg.Current.CustomScanFolders.Add("/games");
+                cfg.Current.SetLastPlayed("Celeste", new DateTime(2026, 12, 1, 20, 30, 0));
+                cfg.SetGameMuted("VALORANT", true);
 
-                    var again = new ConfigManager().Current;
-                    Assert.True(again.IsPaired);
-                    Assert.Equal(new List<string> { "/games" }, again.CustomScanFolders);
-                    Assert.Equal(new DateTime(2026, 12, 1, 20, 30, 0), again.GetLastPlayed("celeste"));
-                    Assert.True(again.IsGameMuted("valorant"));
+                var again = new ConfigManager().Current;
+                Assert.True(again.IsPaired);
+                Assert.Equal(new List<string> { "/games" }, again.CustomScanFolders);
+                Assert.Equal(new DateTime(2026, 12, 1, 20, 30, 0), again.GetLastPlayed("celeste"));
+                Assert.True(again.IsGameMuted("valorant"));
 
-                    File.WriteAllText(Path.Combine(box.Data, "settings.json"), "{\"token\": \"wn_comp_");
-                    var fresh = new AppConfig();
-                    var broken = new ConfigManager().Current;
-                    Assert.False(broken.IsPaired);
-                    Assert.Equal(fresh.SiteUrl, broken.SiteUrl);
-                    Assert.Equal(fresh.AutoSync, broken.AutoSync);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("WN_LOCAL_DIR", before);
-                }
+                File.WriteAllText(Path.Combine(box.Data, "settings.json"), "{\"token\": \"wn_comp_");
+                var fresh = new AppConfig();
+                var broken = new ConfigManager().Current;
+                Assert.False(broken.IsPaired);
+                Assert.Equal(fresh.SiteUrl, broken.SiteUrl);
+                Assert.Equal(fresh.AutoSync, broken.AutoSync);
             }
         }
 

@@ -27,8 +27,12 @@ namespace ElneTo.Tests
             get { return typeof(ElneTo.Common.JsonHelper).Assembly.Location; }
         }
 
+        private readonly string _dataBefore = Environment.GetEnvironmentVariable("WN_LOCAL_DIR");
+
+        /// <summary>Also makes the data folder this process's own (WN_LOCAL_DIR) until disposed.</summary>
         public Sandbox()
         {
+            Environment.SetEnvironmentVariable("WN_LOCAL_DIR", Data);
             Directory.CreateDirectory(Home);
             Directory.CreateDirectory(Machine);
             Directory.CreateDirectory(Data);
@@ -128,6 +132,7 @@ namespace ElneTo.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("WN_LOCAL_DIR", _dataBefore);
             try { Directory.Delete(Root, true); } catch { }
         }
     }

@@ -45,8 +45,6 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                string before = Environment.GetEnvironmentVariable("WN_LOCAL_DIR");
-                Environment.SetEnvironmentVariable("WN_LOCAL_DIR", box.Data);
                 box.Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"}");
                 var app = new App(false, false);
                 try
@@ -66,7 +64,6 @@ namespace ElneTo.Tests
                 finally
                 {
                     app.Dispose();
-                    Environment.SetEnvironmentVariable("WN_LOCAL_DIR", before);
                 }
             }
         }
@@ -103,23 +100,14 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                string before = Environment.GetEnvironmentVariable("WN_LOCAL_DIR");
-                Environment.SetEnvironmentVariable("WN_LOCAL_DIR", box.Data);
-                try
+                foreach (string link in new[] { "file:///etc/passwd", "javascript:alert(1)", "steam://rungameid/730", "C:\\Windows\\notepad.exe", "" })
                 {
-                    foreach (string link in new[] { "file:///etc/passwd", "javascript:alert(1)", "steam://rungameid/730", "C:\\Windows\\notepad.exe", "" })
-                    {
-                        WebWindow.OpenWebLink(link);
-                    }
-                    WebWindow.OpenWebLink("http://127.0.0.1:1/news");
-                    string log = File.ReadAllText(Logger.LogFilePath);
-                    Assert.Equal(5, log.Split('\n').Count(l => l.Contains("Not a web link, not opened")));
-                    Assert.DoesNotContain("Not a web link, not opened: http://127.0.0.1:1/news", log);
+                    WebWindow.OpenWebLink(link);
                 }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("WN_LOCAL_DIR", before);
-                }
+                WebWindow.OpenWebLink("http://127.0.0.1:1/news");
+                string log = File.ReadAllText(Logger.LogFilePath);
+                Assert.Equal(5, log.Split('\n').Count(l => l.Contains("Not a web link, not opened")));
+                Assert.DoesNotContain("Not a web link, not opened: http://127.0.0.1:1/news", log);
             }
         }
     }

@@ -144,13 +144,12 @@ namespace ElneTo.Network
                 if (reached)
                 {
                     // Games no longer in the library drop out of the saved copy.
-                    foreach (string key in new List<string>(_news.Keys))
+                    foreach (var files in new[] { _news, _patches })
                     {
-                        if (!keys.Contains(key)) _news.Remove(key);
-                    }
-                    foreach (string key in new List<string>(_patches.Keys))
-                    {
-                        if (!keys.Contains(key)) _patches.Remove(key);
+                        foreach (string key in new List<string>(files.Keys))
+                        {
+                            if (!keys.Contains(key)) files.Remove(key);
+                        }
                     }
                     _refreshedAt = DateTime.Now;
                 }
