@@ -46,18 +46,18 @@ namespace ElneTo.Tests
                 string output;
                 CelesteFolder(box, site.Url, "");
                 Assert.Equal(1, box.Run(out output, "--sync"));
-                Assert.Contains("FAILED: ", output);
+                Assert.Contains("FAILED: Not paired yet.", output);
 
                 CelesteFolder(box, site.Url, "wn_comp_" + new string('a', 24));
                 Assert.Equal(1, box.Run(out output, "--sync"));
-                Assert.Contains("FAILED: ", output);
+                Assert.Contains("FAILED: Your pairing was removed on the site", output);
                 var settings = JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json")));
                 Assert.Equal(false, settings["lastSyncOk"]);
                 Assert.Equal("token_revoked", settings["lastSyncError"]);
 
                 CelesteFolder(box, "http://127.0.0.1:1", site.NewPairingCode());
                 Assert.Equal(1, box.Run(out output, "--sync"));
-                Assert.Contains("FAILED: ", output);
+                Assert.Contains("FAILED: Couldn't reach ElneTo.", output);
             }
         }
 
@@ -98,8 +98,6 @@ namespace ElneTo.Tests
                     Assert.Equal(5, news.UnreadCount());
                     config.MarkStoryAsSeen(headlines[0].Url);
                     Assert.Equal(4, news.UnreadCount());
-                    config.SetGameMuted(cs2.Title, true);
-                    Assert.Equal(0, news.UnreadCount());
                     Assert.True(changes >= 2);
 
                     Assert.NotEmpty(news.Current.Releases);

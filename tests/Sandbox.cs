@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Threading;
+using System.Windows.Forms;
+using ElneTo.UI;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -174,6 +177,44 @@ namespace ElneTo.Tests
         {
             try { _process.Kill(); } catch { }
             _process.Dispose();
+        }
+    }
+
+    /// <summary>A window's page as the WebView2 stand-in shows it: messages typed into its box, the last state pushed.</summary>
+    public static class Pages
+    {
+        /// <summary>Runs the UI loop until <paramref name="done"/> holds for the value, or 20 s have passed.</summary>
+        public static T Pump<T>(Func<T> value, Func<T, bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            T v = value();
+            while (!done(v) && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+                v = value();
+            }
+            return v;
+        }
+
+        /// <summary>The first open window of a kind once its page is ready.</summary>
+        public static T Open<T>() where T : WebWindow
+        {
+            return Pump(() => Application.OpenForms.OfType<T>().FirstOrDefault(), w => w != null && w.IsReady);
+        }
+
+        /// <summary>Types a message into the stand-in's one-line box and presses Enter, as the page would post it.</summary>
+        public static void PostFromPage(WebWindow window, string json)
+        {
+            TextBox input = window.View.Controls.OfType<TextBox>().Single(t => !t.ReadOnly);
+            input.Text = json;
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                           .Invoke(input, new object[] { new KeyEventArgs(Keys.Enter) });
+        }
+
+        public static string LastPushed(WebWindow window)
+        {
+            return window.View.Controls.OfType<RichTextBox>().Single().Text;
         }
     }
 }
