@@ -11,26 +11,31 @@ namespace ElneTo.Tests
     /// <summary>The site jobs against the site stand-in: --sync and the news refresh.</summary>
     public class NetworkTests
     {
-        private static void CelesteFolder(Sandbox box, string site, string token)
+        private static void CelesteFolder(Sandbox box, string site, string token, string moreSettings = "")
         {
             string games = box.Dir("games/Celeste");
             File.WriteAllText(Path.Combine(games, "Celeste.exe"), "x");
             box.Settings("{\"siteUrl\":" + JsonHelper.Serialize(site) + ",\"token\":" + JsonHelper.Serialize(token)
-                         + ",\"customScanFolders\":[" + JsonHelper.Serialize(Path.GetDirectoryName(games)) + "]}");
+                         + ",\"customScanFolders\":[" + JsonHelper.Serialize(Path.GetDirectoryName(games)) + "]" + moreSettings + "}");
         }
 
         [Fact]
-        public void SyncSendsTheScannedGamesAndRecordsIt()
+        public void SyncSendsTheScannedGamesWithTheirPlayTimesButNotTheIgnoredOnes()
         {
             using (var site = new SiteServer())
             using (var box = new Sandbox())
             {
-                CelesteFolder(box, site.Url, site.NewPairingCode());
+                string code = site.NewPairingCode();
+                CelesteFolder(box, site.Url, code, ",\"ignoredGames\":[\"Hades\"],\"lastPlayedAt\":{\"Celeste\":\"2026-12-01T20:30:00Z\"}");
+                File.WriteAllText(Path.Combine(box.Dir("games/Hades"), "Hades.exe"), "x");
 
                 string output;
                 Assert.Equal(0, box.Run(out output, "--sync"));
 
                 Assert.Contains("OK: Sent 1 game", output);
+                string library = new System.Net.WebClient().DownloadString(site.Url + "/?pair=" + code);
+                Assert.Contains("Celeste (custom), last played 2026-12-01 20:30:00Z", library);
+                Assert.DoesNotContain("Hades", library);
                 var settings = JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json")));
                 Assert.Equal(true, settings["lastSyncOk"]);
                 Assert.NotNull(settings["lastSyncAt"]);
@@ -78,10 +83,11 @@ namespace ElneTo.Tests
                 using (var news = new NewsCache(config, new SiteApiClient()))
                 {
                     news.SetLibrary(new List<DetectedGame> { cs2, celeste });
-                    int changes = 0;
-                    news.Changed += () => changes++;
+                    int changes = 0, settled = 0;
+                    news.Changed += () => { if (!news.Current.Refreshing) settled++; changes++; };
                     news.Refresh(true);
-                    Assert.True(Sandbox.WaitFor(() => news.Current.RefreshedAt.HasValue && !news.Current.Refreshing));
+                    news.Refresh(true);
+                    Assert.True(Sandbox.WaitFor(() => changes == 4));   // two fetches, each raising on start and end
 
                     // Since last played (100 h): one patch (30 h) and two articles (20 h, 54 h); the settings guide is left out.
                     GameDigest digest = news.DigestFromCache(cs2);
@@ -98,7 +104,7 @@ namespace ElneTo.Tests
                     Assert.Equal(5, news.UnreadCount());
                     config.MarkStoryAsSeen(headlines[0].Url);
                     Assert.Equal(4, news.UnreadCount());
-                    Assert.True(changes >= 2);
+                    Assert.Equal(1, settled);   // the queued second fetch keeps it refreshing until it is done
 
                     Assert.NotEmpty(news.Current.Releases);
                     Assert.True(File.Exists(Path.Combine(box.Data, "news-cache.json")));

@@ -11,7 +11,7 @@ namespace ElneTo.Common
     /// A small JSON reader and writer. Read: objects are Dictionary&lt;string, object&gt;, arrays List&lt;object&gt;,
     /// whole numbers int (long when too big), other numbers double, then bool, string and null.
     /// Write: dictionaries, lists, strings, numbers, bools, null, DateTime (ISO 8601) and plain objects by
-    /// their public fields and properties in camelCase; <see cref="Fill"/> reads such an object's fields back.
+    /// their public fields in camelCase; <see cref="Fill"/> reads such an object's fields back.
     /// </summary>
     public static class JsonHelper
     {
@@ -101,7 +101,7 @@ namespace ElneTo.Common
             {
                 sb.Append("null");
             }
-            else if (value is string || value is char || value is Enum || value is Guid)
+            else if (value is string)
             {
                 WriteString(sb, value.ToString());
             }
@@ -109,13 +109,12 @@ namespace ElneTo.Common
             {
                 sb.Append((bool)value ? "true" : "false");
             }
-            else if (value is double || value is float)
+            else if (value is double)
             {
                 double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 sb.Append(double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString("R", CultureInfo.InvariantCulture));
             }
-            else if (value is int || value is long || value is short || value is byte || value is sbyte
-                     || value is uint || value is ulong || value is ushort || value is decimal)
+            else if (value is int || value is long)
             {
                 sb.Append(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture));
             }
@@ -159,31 +158,16 @@ namespace ElneTo.Common
             {
                 sb.Append('{');
                 bool first = true;
-                foreach (MemberInfo m in value.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance))
+                foreach (FieldInfo f in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    object v;
-                    var field = m as FieldInfo;
-                    var prop = m as PropertyInfo;
-                    if (field != null)
-                    {
-                        v = field.GetValue(value);
-                    }
-                    else if (prop != null && prop.CanRead && prop.GetIndexParameters().Length == 0)
-                    {
-                        v = prop.GetValue(value, null);
-                    }
-                    else
-                    {
-                        continue;
-                    }
                     if (!first)
                     {
                         sb.Append(',');
                     }
                     first = false;
-                    WriteString(sb, CamelCase(m.Name));
+                    WriteString(sb, CamelCase(f.Name));
                     sb.Append(':');
-                    Write(sb, v);
+                    Write(sb, f.GetValue(value));
                 }
                 sb.Append('}');
             }

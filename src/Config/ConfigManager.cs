@@ -14,7 +14,6 @@ namespace ElneTo.Config
     {
         internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string RunValue = "ElneTo";
-        private const int MaxRemembered = 500;
 
         private readonly object _sync = new object();
 
@@ -192,7 +191,7 @@ namespace ElneTo.Config
             }
         }
 
-        // Adds a value to a remembered list (oldest dropped past the cap); false when nothing changed.
+        // Adds a value to a remembered list; false when nothing changed.
         private static bool Remember(List<string> list, string value)
         {
             if (AppConfig.Contains(list, value))
@@ -200,10 +199,6 @@ namespace ElneTo.Config
                 return false;
             }
             list.Add(value);
-            if (list.Count > MaxRemembered)
-            {
-                list.RemoveRange(0, list.Count - MaxRemembered);
-            }
             return true;
         }
     }

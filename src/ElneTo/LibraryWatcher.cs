@@ -211,7 +211,7 @@ namespace ElneTo.Scanner
 
                 if (_debounceTimer == null)
                 {
-                    _debounceTimer = new Timer(_ => CheckForChanges(true), null, 3000, Timeout.Infinite);
+                    _debounceTimer = new Timer(_ => CheckForChanges(), null, 3000, Timeout.Infinite);
                 }
                 else
                 {
@@ -225,7 +225,7 @@ namespace ElneTo.Scanner
             CheckForChanges();
         }
 
-        public void CheckForChanges(bool fromFileEvent = false)
+        public void CheckForChanges()
         {
             var updatedGames = new List<DetectedGame>();
 
@@ -273,7 +273,7 @@ namespace ElneTo.Scanner
 
             try
             {
-                if (fromFileEvent) LibraryChanged?.Invoke();
+                LibraryChanged?.Invoke();
             }
             catch (Exception ex)
             {

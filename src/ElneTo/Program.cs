@@ -78,6 +78,8 @@ namespace ElneTo
                     var cfgSync = new ConfigManager();
                     var gamesSync = new GameDetector().DetectAllGames(
                         cfgSync.Current.CustomScanFolders, cfgSync.Current.IsLauncherEnabled);
+                    gamesSync.RemoveAll(g => cfgSync.Current.IsGameIgnored(g.Title));
+                    foreach (var g in gamesSync) g.LastPlayed = cfgSync.Current.GetLastPlayed(g.Title);
                     var syncRes = new SiteApiClient().SyncGames(cfgSync.Current.SiteUrl, cfgSync.Current.Token, gamesSync, null, null, 0L);
                     cfgSync.RecordSync(syncRes);
                     Console.WriteLine((syncRes.Ok ? "OK: " : "FAILED: ") + syncRes.Message);

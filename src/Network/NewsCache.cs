@@ -28,7 +28,6 @@ namespace ElneTo.Network
         private Dictionary<string, object> _patches = new Dictionary<string, object>();
         private Dictionary<string, object> _releases;
         private DateTime? _refreshedAt;
-        private bool _offline;
         private bool _refreshing;
 
         private List<DetectedGame> _library = new List<DetectedGame>();
@@ -141,20 +140,8 @@ namespace ElneTo.Network
                 foreach (var kv in news) _news[kv.Key] = kv.Value;
                 foreach (var kv in patches) _patches[kv.Key] = kv.Value;
                 if (releases != null) _releases = releases;
-                if (reached)
-                {
-                    // Games no longer in the library drop out of the saved copy.
-                    foreach (var files in new[] { _news, _patches })
-                    {
-                        foreach (string key in new List<string>(files.Keys))
-                        {
-                            if (!keys.Contains(key)) files.Remove(key);
-                        }
-                    }
-                    _refreshedAt = DateTime.Now;
-                }
-                _offline = !reached;
-                _refreshing = false;
+                if (reached) _refreshedAt = DateTime.Now;
+                _refreshing = _again;   // a queued forced fetch follows at once
                 _current = Build();
             }
             if (reached) Save();
@@ -163,13 +150,13 @@ namespace ElneTo.Network
             RaiseChanged();
         }
 
-        /// <summary>Headlines not read yet (read one by one, or all up to HeadlinesSeenUpTo); muted games don't count.</summary>
+        /// <summary>Headlines not read yet (read one by one, or all up to HeadlinesSeenUpTo).</summary>
         public int UnreadCount()
         {
             int count = 0;
             foreach (NewsStory s in Current.Headlines)
             {
-                if (!_config.IsStorySeen(s) && !_config.Current.IsGameMuted(s.GameTitle)) count++;
+                if (!_config.IsStorySeen(s)) count++;
             }
             return count;
         }
@@ -239,7 +226,6 @@ namespace ElneTo.Network
             {
                 RefreshedAt = _refreshedAt,
                 Refreshing = _refreshing,
-                Offline = _offline,
             };
             var keys = new HashSet<string>();
             var seenUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

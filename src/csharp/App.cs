@@ -319,6 +319,7 @@ namespace ElneTo
                                    || !cfg.LastSyncOk;
                     if (userInitiated || (cfg.AutoSync && (changed || overdue)))
                     {
+                        foreach (DetectedGame g in games) g.LastPlayed = cfg.GetLastPlayed(g.Title);
                         resp = Client.SyncGames(cfg.SiteUrl, cfg.Token, games, cfg.ColorTheme, cfg.FontId, cfg.ThemeUpdatedAt);
                         Config.RecordSync(resp);
                         if (resp.Ok)

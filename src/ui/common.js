@@ -154,7 +154,7 @@ function launcherRow(l)
 
 function driverRow(d)
 {
-    return '<div class="row"><div class="grow"><b>' + esc(d.name || d.title) + '</b><div class="dim">' +
+    return '<div class="row"><div class="grow"><b>' + esc(d.name) + '</b><div class="dim">' +
         esc([d.kind, d.brand, d.version, d.date].filter(Boolean).join(' · ')) + '</div></div>' +
         btn('Driver news', 'openDriverLink', { key: d.key }) + '</div>';
 }

@@ -343,6 +343,7 @@ namespace ElneTo.Protocol
 
         public static bool OpenSettings(string launcherKey)
         {
+            if (string.Equals(launcherKey, "riot", StringComparison.OrdinalIgnoreCase)) return OpenLauncher(launcherKey);
             LauncherInfo info = GetInfo(launcherKey);
             if (info == null)
             {
@@ -353,6 +354,7 @@ namespace ElneTo.Protocol
 
         public static bool OpenDownloads(string launcherKey)
         {
+            if (string.Equals(launcherKey, "riot", StringComparison.OrdinalIgnoreCase)) return OpenLauncher(launcherKey);
             LauncherInfo info = GetInfo(launcherKey);
             if (info == null)
             {

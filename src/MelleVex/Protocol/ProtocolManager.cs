@@ -30,7 +30,7 @@ namespace ElneTo.Protocol
             @"riotclient://rso-auth/\?product=[A-Za-z0-9._\-]+",
             @"uplay://launch/\d+/0",
             @"origin2://game/launch\?offerId=[A-Za-z0-9._:%\-]+",
-            @"ms-gamepass://") + ")$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            @"ms-gamepass://") + @")\z", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         private static string CommandFor(string exe)
         {
@@ -173,18 +173,7 @@ namespace ElneTo.Protocol
         /// <summary>True only for a launch link of the exact shape a scanner builds.</summary>
         public static bool IsValidLauncherUri(string uri)
         {
-            if (string.IsNullOrEmpty(uri))
-            {
-                return false;
-            }
-            foreach (char ch in uri)
-            {
-                if (ch <= ' ' || ch > 126 || ch == '"' || ch == '\'' || ch == '\\' || ch == '`' || ch == '<' || ch == '>' || ch == '|' || ch == '^')
-                {
-                    return false;
-                }
-            }
-            return AllowedLaunchLink.IsMatch(uri);
+            return !string.IsNullOrEmpty(uri) && AllowedLaunchLink.IsMatch(uri);
         }
 
         private static bool HasExe(DetectedGame game)

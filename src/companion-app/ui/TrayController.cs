@@ -118,7 +118,8 @@ namespace ElneTo.UI
 
             menu.Opening += (s, e) =>
             {
-                var lastTitle = app.Config.Current.LastPlayedGameTitle;
+                var lastGame = app.LastPlayedGame();
+                var lastTitle = lastGame != null ? lastGame.Title : app.Config.Current.LastPlayedGameTitle;
                 var game = app.CurrentGame;
                 _playItem.Visible = game == null && !string.IsNullOrEmpty(lastTitle);
                 _playItem.Text = "Play " + (lastTitle != null && lastTitle.Length > 28 ? lastTitle.Substring(0, 27) + "…" : lastTitle);
