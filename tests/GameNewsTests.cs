@@ -17,8 +17,7 @@ namespace ElneTo.Tests
     {
         private static ConfigManager Settings(Sandbox box, string site)
         {
-            box.Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":" + JsonHelper.Serialize(site)
-                         + ",\"customScanFolders\":[" + JsonHelper.Serialize(box.Dir("games")) + "]}");
+            box.AppSettings(site, ",\"customScanFolders\":[" + JsonHelper.Serialize(box.Dir("games")) + "]");
             return new ConfigManager();
         }
 
@@ -29,15 +28,6 @@ namespace ElneTo.Tests
             string exe = Path.Combine(box.Dir("games/" + title), name + ".exe");
             File.Copy("/bin/sleep", exe);
             return exe;
-        }
-
-        private static Dictionary<string, object> State(WebWindow window, Func<Dictionary<string, object>, bool> done)
-        {
-            return Pages.Pump(() =>
-            {
-                string pushed = Pages.LastPushed(window);
-                return pushed.Length == 0 ? null : (Dictionary<string, object>)JsonHelper.DeserializeObject(pushed)["state"];
-            }, s => s != null && done(s));
         }
 
         private static List<Dictionary<string, object>> Rows(object list)
@@ -72,7 +62,7 @@ namespace ElneTo.Tests
                 {
                     WaitForScanAndNews(app, "Counter-Strike 2");
                     app.ShowDigest(null);
-                    Dictionary<string, object> state = State(Pages.Open<DigestWindow>(), s => s["selected"] != null);
+                    Dictionary<string, object> state = Pages.State(Pages.Open<DigestWindow>(), s => s["selected"] != null);
 
                     var selected = (Dictionary<string, object>)state["selected"];
                     Assert.Equal("Counter-Strike 2", selected["title"]);
@@ -117,7 +107,7 @@ namespace ElneTo.Tests
                     Assert.DoesNotContain("\"kind\":\"game\"", Pages.LastPushed(toast));
 
                     running.Add(Process.Start(new ProcessStartInfo(cs2, "60") { UseShellExecute = false }));
-                    Dictionary<string, object> popup = State(toast, s => "game".Equals(s["kind"]));
+                    Dictionary<string, object> popup = Pages.State(toast, s => "game".Equals(s["kind"]));
                     Assert.Equal("Since you last played", popup["kicker"]);
                     Assert.Equal("Counter-Strike 2", popup["title"]);
                     Assert.True(1.Equals(popup["patches"]) && 2.Equals(popup["articles"]) && false.Equals(popup["firstTime"]));
@@ -139,7 +129,7 @@ namespace ElneTo.Tests
             }
         }
 
-        /// <summary>Runs in a child process (see <see cref="InChild"/>): the update the main window lists, then its Update action.</summary>
+        /// <summary>Runs in a child process (see <see cref="Sandbox.RunInChild"/>): the update the main window lists, then its Update action.</summary>
         private static void UpdateFromTheUpdatesPage()
         {
             var app = new App(false, false);
@@ -147,7 +137,7 @@ namespace ElneTo.Tests
             {
                 app.ShowMain("updates");
                 MainWindow main = Pages.Open<MainWindow>();
-                Dictionary<string, object> update = Rows(State(main, s => Rows(s["updates"]).Count > 0)["updates"])[0];
+                Dictionary<string, object> update = Rows(Pages.State(main, s => Rows(s["updates"]).Count > 0)["updates"])[0];
                 Console.WriteLine(JsonHelper.Serialize(update));
                 Pages.PostFromPage(main, "{\"action\":\"updateGame\",\"key\":" + JsonHelper.Serialize(update["key"]) + "}");
             }
@@ -155,25 +145,6 @@ namespace ElneTo.Tests
             {
                 app.Dispose();
             }
-        }
-
-        /// <summary>
-        /// Runs one of this class's methods in the program's own process in the sandbox, where Mono reads HKCU from the sandbox's
-        /// HOME (a test process keeps the registry of the first HOME it read); returns what the method printed.
-        /// </summary>
-        private static string InChild(Sandbox box, string method)
-        {
-            string source = Path.Combine(box.Root, "child.cs");
-            File.WriteAllText(source, "class C { static void Main(string[] a) { System.Reflection.Assembly.LoadFrom(a[0]).GetType(a[1])" +
-                ".GetMethod(a[2], System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null); } }");
-            string exe = Path.Combine(box.Root, "child.exe");
-            using (Process p = Process.Start(new ProcessStartInfo("mcs", "-out:\"" + exe + "\" \"" + source + "\"") { UseShellExecute = false }))
-            {
-                p.WaitForExit();
-            }
-            string output;
-            Assert.True(box.Run(exe, out output, typeof(GameNewsTests).Assembly.Location, typeof(GameNewsTests).FullName, method) == 0, output);
-            return output;
         }
 
         [Fact]
@@ -190,7 +161,7 @@ namespace ElneTo.Tests
                 File.WriteAllText(Path.Combine(box.Data, "steam-art.json"), "{\"730\":false}");
                 Settings(box, site.Url);
 
-                string output = InChild(box, nameof(UpdateFromTheUpdatesPage));
+                string output = box.RunInChild(typeof(GameNewsTests), nameof(UpdateFromTheUpdatesPage));
 
                 var update = JsonHelper.DeserializeObject(output.Split('\n').First(l => l.StartsWith("{")));
                 Assert.Equal("steam:730:101", update["key"]);
@@ -222,13 +193,13 @@ namespace ElneTo.Tests
                 {
                     app.ShowMain("releases");
                     MainWindow main = Pages.Open<MainWindow>();
-                    Dictionary<string, object> state = State(main, s => Rows(s["comingUp"]).Count > 0);
+                    Dictionary<string, object> state = Pages.State(main, s => Rows(s["comingUp"]).Count > 0);
                     Assert.Equal(new[] { "Overwatch 2: Season 21", "Overwatch 2: Season 22" }, Titles(state["comingUp"]));
                     Assert.Equal(new[] { "Overwatch 2: Season 21", "Overwatch 2: Season 22", "Overwatch 2: Season 23" }, Titles(state["releases"]));
 
                     Pages.PostFromPage(main, "{\"action\":\"setComingUpLibraryOnly\",\"on\":false}");
 
-                    state = State(main, s => false.Equals(s["comingUpLibraryOnly"]));
+                    state = Pages.State(main, s => false.Equals(s["comingUpLibraryOnly"]));
                     Assert.Equal(new[] { "Overwatch 2: Season 21", "Overwatch 2: Season 22" }, Titles(state["comingUp"]));
                     Assert.Equal(new[] { "Overwatch 2: Season 21", "Overwatch 2: Season 22", "Overwatch 2: Season 23", "Marathon" }, Titles(state["releases"]));
                     Assert.False(app.Config.Current.ComingUpLibraryOnly);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using ElneTo.Common;
 using ElneTo.Scanner;
@@ -13,32 +12,8 @@ namespace ElneTo.Tests
     /// <summary>Starting games from the windows, the hardware scan and its drivers list, meta sites, and the self-update check.</summary>
     public class LaunchAndDeviceTests
     {
-        private static string Settings(string extra)
-        {
-            return "{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"" + extra + "}";
-        }
-
-        private static Dictionary<string, object> State(WebWindow window, Func<string, bool> done)
-        {
-            string pushed = Pages.Pump(() => Pages.LastPushed(window), s => s.Contains("\"state\"") && done(s));
-            return (Dictionary<string, object>)JsonHelper.DeserializeObject(pushed)["state"];
-        }
-
-        private static string Compile(string folder, string name, string source, string options)
-        {
-            string file = Path.Combine(folder, name + ".cs");
-            File.WriteAllText(file, source);
-            string exe = Path.Combine(folder, name + ".exe");
-            using (Process p = Process.Start(new ProcessStartInfo("mcs", options + " -out:\"" + exe + "\" \"" + file + "\"") { UseShellExecute = false }))
-            {
-                p.WaitForExit();
-            }
-            File.Delete(file);
-            return exe;
-        }
-
         [Fact]
-        public void LaunchGameAndPlayLastStartTheGameAndAnUnknownKeyIsRefused()
+        public void LaunchGameStartsTheGameAndAnUnknownKeyIsRefused()
         {
             using (var box = new Sandbox())
             {
@@ -50,7 +25,7 @@ namespace ElneTo.Tests
                 {
                     new DetectedGame { Id = "custom-celeste", Title = "Celeste", Launcher = "custom", InstallPath = folder, ExecutablePath = exe }
                 });
-                box.Settings(Settings(",\"customScanFolders\":[" + JsonHelper.Serialize(games) + "],\"lastPlayedAt\":{\"Celeste\":\"2025-01-01T12:00:00\"}"));
+                box.AppSettings("http://127.0.0.1:1", ",\"customScanFolders\":[" + JsonHelper.Serialize(games) + "]");
                 var app = new App(false, false);
                 try
                 {
@@ -59,13 +34,8 @@ namespace ElneTo.Tests
                     Pages.PostFromPage(main, "{\"action\":\"launchGame\",\"key\":\"custom-celeste\"}");
                     Assert.True(Sandbox.WaitFor(() => File.Exists(ran)));
 
-                    File.Delete(ran);
-                    app.ShowFlyout();
-                    Pages.PostFromPage(Pages.Open<FlyoutWindow>(), "{\"action\":\"launchLast\"}");
-                    Assert.True(Sandbox.WaitFor(() => File.Exists(ran)));
-
                     Pages.PostFromPage(main, "{\"action\":\"launchGame\",\"key\":\"custom-missing\"}");
-                    Dictionary<string, object> toast = State(Pages.Open<ToastWindow>(), s => s.Contains("custom-missing"));
+                    Dictionary<string, object> toast = Pages.State(Pages.Open<ToastWindow>(), s => "custom-missing".Equals(s["title"]));
                     Assert.Equal("Couldn't start the game", toast["kicker"]);
                     Assert.Equal("Game not found in library.", toast["line"]);
                 }
@@ -73,6 +43,14 @@ namespace ElneTo.Tests
                 {
                     app.Dispose();
                 }
+            }
+        }
+
+        private static void PrintHardwareScan()
+        {
+            foreach (HardwareDevice d in HardwareScanner.Scan())
+            {
+                Console.WriteLine(d.Encode());
             }
         }
 
@@ -90,29 +68,23 @@ namespace ElneTo.Tests
                              "Driver", @"{4d36e96f-e325-11ce-bfc1-08002be10318}\0001");
                 box.Registry(true, EnumKey + @"USB\VID_046D&PID_C08B\1\Control", "ActiveService", "mouhid");
                 box.Registry(true, ClassKey + @"{4d36e96f-e325-11ce-bfc1-08002be10318}\0001", "DriverVersion", "10.0.2.7", "DriverDate", "3-4-2024", "ProviderName", "Logitech");
-                string scanDir = box.Dir("scan");
-                File.Copy(Sandbox.ProgramExe, Path.Combine(scanDir, "ElneTo.exe"));
-                string scan = Compile(scanDir, "Scan", "class S { static void Main() { foreach (var d in ElneTo.Scanner.HardwareScanner.Scan()) " +
-                                      "System.Console.WriteLine(d.Encode()); } }", "-r:\"" + Path.Combine(scanDir, "ElneTo.exe") + "\"");
-
-                string output;
-                Assert.Equal(0, box.Run(scan, out output));
+                string output = box.RunInChild(typeof(LaunchAndDeviceTests), nameof(PrintHardwareScan));
                 string[] found = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 Assert.Equal(new[] { "gpu:nvidia:NVIDIA%20GeForce%20RTX%204070:576.84:2025-02-11",
                                      "mouse:logitech:Logitech%20G502%20HERO%20Gaming%20Mouse:10.0.2.7:2024-03-04",
                                      "os:windows:Windows" }, found);
 
-                box.Settings(Settings(",\"hardwareDevices\":" + JsonHelper.Serialize(new List<string>(found))));
+                box.AppSettings("http://127.0.0.1:1", ",\"hardwareDevices\":" + JsonHelper.Serialize(new List<string>(found)));
                 var app = new App(false, false);
                 try
                 {
                     app.ShowMain();
-                    Assert.NotEmpty((List<object>)State(Pages.Open<MainWindow>(), s => true)["drivers"]);
+                    Assert.NotEmpty((List<object>)Pages.State(Pages.Open<MainWindow>(), s => true)["drivers"]);
 
                     app.ShowSettings("hardware");
                     Pages.PostFromPage(Pages.Open<SettingsWindow>(), "{\"action\":\"clearHardware\"}");
                     app.ShowMain();
-                    Assert.Empty((List<object>)State(Pages.Open<MainWindow>(), s => s.Contains("\"drivers\":[]"))["drivers"]);
+                    Assert.Empty((List<object>)Pages.State(Pages.Open<MainWindow>(), s => ((List<object>)s["drivers"]).Count == 0)["drivers"]);
                 }
                 finally
                 {
@@ -128,17 +100,17 @@ namespace ElneTo.Tests
             {
                 string games = box.Dir("games");
                 File.WriteAllText(Path.Combine(box.Dir("games/Celeste"), "Celeste.exe"), "x");
-                box.Settings(Settings(",\"customScanFolders\":[" + JsonHelper.Serialize(games) + "]"));
+                box.AppSettings("http://127.0.0.1:1", ",\"customScanFolders\":[" + JsonHelper.Serialize(games) + "]");
                 var app = new App(false, false);
                 try
                 {
                     app.ShowFlyout();
                     FlyoutWindow flyout = Pages.Open<FlyoutWindow>();
-                    Assert.Empty((List<object>)State(flyout, s => s.Contains("\"gameCount\":1"))["meta"]);
+                    Assert.Empty((List<object>)Pages.State(flyout, s => 1.Equals(s["gameCount"]))["meta"]);
 
                     File.WriteAllText(Path.Combine(box.Dir("games/Call of Duty Black Ops 6"), "cod.exe"), "x");
                     Pages.PostFromPage(flyout, "{\"action\":\"sync\"}");
-                    var meta = (List<object>)State(flyout, s => s.Contains("\"gameCount\":2"))["meta"];
+                    var meta = (List<object>)Pages.State(flyout, s => 2.Equals(s["gameCount"]))["meta"];
                     var sites = (List<object>)((Dictionary<string, object>)Assert.Single(meta))["sites"];
                     Assert.Equal(new object[] { "https://wzstats.gg", "https://truegamedata.com", "https://codmunity.gg" },
                                  sites.ConvertAll(s => ((Dictionary<string, object>)s)["url"]));
@@ -157,7 +129,7 @@ namespace ElneTo.Tests
             {
                 string offered = box.Dir("offered");
                 File.WriteAllBytes(Path.Combine(offered, "pad.bin"), new byte[120000]);
-                Compile(offered, "MelleVexSetup", "[assembly: System.Reflection.AssemblyProduct(\"ElneTo Companion\")]\n" +
+                Sandbox.Compile(offered, "MelleVexSetup", "[assembly: System.Reflection.AssemblyProduct(\"ElneTo Companion\")]\n" +
                         "[assembly: System.Reflection.AssemblyTitle(\"ElneTo Companion Setup\")]\n" +
                         "[assembly: System.Reflection.AssemblyFileVersion(\"99.0.0.0\")]\nclass S { static void Main() { } }",
                         "-resource:\"" + Path.Combine(offered, "pad.bin") + "\"");

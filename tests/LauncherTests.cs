@@ -50,7 +50,7 @@ namespace ElneTo.Tests
             {
                 string riot = box.Dir("Riot Client");
                 Sandbox.MarkerProgram(riot, "RiotClientServices");
-                box.Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"}");
+                box.AppSettings("http://127.0.0.1:1");
                 RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Riot Games\RiotClient");
                 key.SetValue("Path", riot);
                 var app = new App(false, false);
@@ -85,10 +85,9 @@ namespace ElneTo.Tests
                 string pollen = box.Dir("games/Pollen Pilot");
                 Sandbox.MarkerProgram(pollen, "Pollen Pilot");
                 Sandbox.MarkerProgram(box.Dir("games/Honey Heist"), "Honey Heist");
-                box.Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"," +
-                             "\"customScanFolders\":[" + JsonHelper.Serialize(games) + "],\"ignoredGames\":[\"Honey Heist\"]," +
-                             "\"lastPlayedAt\":{\"Pollen Pilot\":\"2026-12-01T20:00:00Z\",\"Honey Heist\":\"2026-12-02T20:00:00Z\"}," +
-                             "\"lastPlayedGameTitle\":\"Honey Heist\"}");
+                box.AppSettings("http://127.0.0.1:1", ",\"customScanFolders\":[" + JsonHelper.Serialize(games) + "],\"ignoredGames\":[\"Honey Heist\"]," +
+                                "\"lastPlayedAt\":{\"Pollen Pilot\":\"2026-12-01T20:00:00Z\",\"Honey Heist\":\"2026-12-02T20:00:00Z\"}," +
+                                "\"lastPlayedGameTitle\":\"Honey Heist\"");
                 var app = new App(false, false);
                 try
                 {

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
+using ElneTo.Common;
 using ElneTo.UI;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -53,6 +54,12 @@ namespace ElneTo.Tests
             File.WriteAllText(Path.Combine(Data, "settings.json"), json);
         }
 
+        /// <summary>Settings for a started App that asks nothing on start (no welcome, link or hardware prompt), with more fields.</summary>
+        public void AppSettings(string site, string more = "")
+        {
+            Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":" + JsonHelper.Serialize(site) + more + "}");
+        }
+
         /// <summary>Writes registry values (name, value, ...) the way Mono keeps them: HKCU under HOME, HKLM under MONO_REGISTRY_PATH.</summary>
         public void Registry(bool machine, string key, params string[] pairs)
         {
@@ -72,7 +79,8 @@ namespace ElneTo.Tests
             return Path.Combine(Home, ".mono", "registry", "CurrentUser", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
         }
 
-        public int Run(string exe, out string output, params string[] args)
+        /// <summary>A program run with mono in this sandbox.</summary>
+        public ProcessStartInfo StartInfo(string exe, params string[] args)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             {
@@ -85,7 +93,12 @@ namespace ElneTo.Tests
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Machine;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["WN_LOCAL_DIR"] = Data;
-            using (Process p = Process.Start(psi))
+            return psi;
+        }
+
+        public int Run(string exe, out string output, params string[] args)
+        {
+            using (Process p = Process.Start(StartInfo(exe, args)))
             {
                 var stderr = p.StandardError.ReadToEndAsync();
                 output = p.StandardOutput.ReadToEnd();
@@ -104,19 +117,38 @@ namespace ElneTo.Tests
             return Run(ProgramExe, out output, args);
         }
 
-        /// <summary>A tiny program that leaves a marker file beside itself when it runs.</summary>
-        public static string MarkerProgram(string folder, string name)
+        /// <summary>Compiles a one-file C# program into <paramref name="folder"/>/<paramref name="name"/>.exe with mcs.</summary>
+        public static string Compile(string folder, string name, string source, string options = "")
         {
-            string source = Path.Combine(folder, name + ".cs");
-            File.WriteAllText(source, "class M { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(" +
-                "System.IO.Path.GetDirectoryName(typeof(M).Assembly.Location), \"ran.txt\"), \"ran\"); } }");
+            string file = Path.Combine(folder, name + ".cs");
+            File.WriteAllText(file, source);
             string exe = Path.Combine(folder, name + ".exe");
-            using (Process p = Process.Start(new ProcessStartInfo("mcs", "-out:\"" + exe + "\" \"" + source + "\"") { UseShellExecute = false }))
+            using (Process p = Process.Start(new ProcessStartInfo("mcs", options + " -out:\"" + exe + "\" \"" + file + "\"") { UseShellExecute = false }))
             {
                 p.WaitForExit();
             }
-            File.Delete(source);
+            File.Delete(file);
             return exe;
+        }
+
+        /// <summary>
+        /// Runs a private static method of a test class in a child process in this sandbox, where Mono reads the registry from the
+        /// sandbox (a test process keeps the registry it read first); returns what the method printed.
+        /// </summary>
+        public string RunInChild(Type type, string method)
+        {
+            string exe = Compile(Root, "child", "class C { static void Main(string[] a) { System.Reflection.Assembly.LoadFrom(a[0])" +
+                ".GetType(a[1]).GetMethod(a[2], System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null); } }");
+            string output;
+            Xunit.Assert.True(Run(exe, out output, type.Assembly.Location, type.FullName, method) == 0, output);
+            return output;
+        }
+
+        /// <summary>A tiny program that leaves a marker file beside itself when it runs.</summary>
+        public static string MarkerProgram(string folder, string name)
+        {
+            return Compile(folder, name, "class M { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(" +
+                "System.IO.Path.GetDirectoryName(typeof(M).Assembly.Location), \"ran.txt\"), \"ran\"); } }");
         }
 
         public static bool WaitFor(Func<bool> condition, int ms = 20000)
@@ -215,6 +247,16 @@ namespace ElneTo.Tests
         public static string LastPushed(WebWindow window)
         {
             return window.View.Controls.OfType<RichTextBox>().Single().Text;
+        }
+
+        /// <summary>The last state the window pushed to its page, once <paramref name="done"/> holds for it.</summary>
+        public static Dictionary<string, object> State(WebWindow window, Func<Dictionary<string, object>, bool> done)
+        {
+            return Pump(() =>
+            {
+                string pushed = LastPushed(window);
+                return pushed.Contains("\"state\"") ? (Dictionary<string, object>)JsonHelper.DeserializeObject(pushed)["state"] : null;
+            }, state => state != null && done(state));
         }
     }
 }

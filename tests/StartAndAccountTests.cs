@@ -17,8 +17,6 @@ namespace ElneTo.Tests
     /// <summary>Starting the program (first run, a second start) and the account: pairing, sign-in, unpairing.</summary>
     public class StartAndAccountTests
     {
-        private const string Quiet = "\"protocolDisabled\":true,\"hardwarePromptDone\":true";
-
         private static Dictionary<string, object> Saved(Sandbox box)
         {
             // The program may be part-way through writing it.
@@ -58,7 +56,7 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                box.Settings("{" + Quiet + ",\"siteUrl\":\"http://127.0.0.1:1\"}");
+                box.Settings("{\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"}");
                 bool startupBefore = ConfigManager.IsStartupRegistered();
                 try
                 {
@@ -113,15 +111,11 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                box.Settings("{\"welcomeDone\":true," + Quiet + ",\"siteUrl\":\"http://127.0.0.1:1\"}");
+                box.AppSettings("http://127.0.0.1:1");
                 // An empty pages folder: the only trace a window leaves in the log is its page failing to load.
                 string pages = box.Dir("pages");
-                var psi = new ProcessStartInfo("mono", "\"" + Sandbox.ProgramExe + "\"") { UseShellExecute = false };
-                psi.EnvironmentVariables["HOME"] = box.Home;
-                psi.EnvironmentVariables["USER"] = Path.GetFileName(box.Root);
-                psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = box.Machine;
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                psi.EnvironmentVariables["WN_LOCAL_DIR"] = box.Data;
+                ProcessStartInfo psi = box.StartInfo(Sandbox.ProgramExe);
+                psi.RedirectStandardOutput = psi.RedirectStandardError = false;
                 psi.EnvironmentVariables["WN_UI_DIR"] = pages;
                 string log = Path.Combine(box.Data, "elneto.log");
                 Func<string> logText = () => File.Exists(log) ? File.ReadAllText(log) : "";
@@ -152,7 +146,8 @@ namespace ElneTo.Tests
             using (var site = new SiteServer())
             using (var box = new Sandbox())
             {
-                box.Settings("{\"welcomeDone\":true," + Quiet + ",\"siteUrl\":" + JsonHelper.Serialize(site.Url) + "}");
+                File.WriteAllText(Path.Combine(box.Dir("games/Celeste"), "Celeste.exe"), "x");
+                box.AppSettings(site.Url, ",\"customScanFolders\":[" + JsonHelper.Serialize(box.Dir("games")) + "],\"lastPlayedAt\":{\"Celeste\":\"2026-12-01T20:30:00Z\"}");
                 var app = new App(false, false);
                 try
                 {
@@ -168,6 +163,8 @@ namespace ElneTo.Tests
                     Pages.PostFromPage(settings, "{\"action\":\"setToken\",\"token\":\"" + code + "\"}");
                     Assert.Contains("\"paired\":true", Pushed(settings, "Paired!"));
                     Assert.Equal(code, Saved(box)["token"]);
+                    Assert.Contains("Celeste (custom), last played 2026-12-01 20:30:00Z", Pages.Pump(() => new WebClient().DownloadString(site.Url + "/?pair=" + code),
+                                                                                                 page => page.Contains("last played")));
 
                     Pages.PostFromPage(settings, "{\"action\":\"startOAuthLogin\",\"provider\":\"steam\"}");
                     string login = Pages.Pump(() => Regex.Match(File.ReadAllText(Logger.LogFilePath), "Could not open (" + Regex.Escape(site.Url) + "/api/auth\\S+): ").Groups[1].Value,

@@ -17,7 +17,7 @@ namespace ElneTo.Tests
         {
             using (var box = new Sandbox())
             {
-                box.Settings("{\"welcomeDone\":true,\"protocolDisabled\":true,\"hardwarePromptDone\":true,\"siteUrl\":\"http://127.0.0.1:1\"}");
+                box.AppSettings("http://127.0.0.1:1");
                 var app = new App(false, false);
                 try
                 {
