@@ -33,10 +33,10 @@ namespace ElneTo.Tests
                 Assert.Equal(0, box.Run(out output, "--sync"));
 
                 Assert.Contains("OK: Sent 1 game", output);
-                string library = new System.Net.WebClient().DownloadString(site.Url + "/?pair=" + code);
+                string library = site.LibraryPage(code);
                 Assert.Contains("Celeste (custom), last played 2026-12-01 20:30:00Z", library);
                 Assert.DoesNotContain("Hades", library);
-                var settings = JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json")));
+                var settings = box.SavedSettings();
                 Assert.Equal(true, settings["lastSyncOk"]);
                 Assert.NotNull(settings["lastSyncAt"]);
             }
@@ -56,7 +56,7 @@ namespace ElneTo.Tests
                 CelesteFolder(box, site.Url, "wn_comp_" + new string('a', 24));
                 Assert.Equal(1, box.Run(out output, "--sync"));
                 Assert.Contains("FAILED: Your pairing was removed on the site", output);
-                var settings = JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json")));
+                var settings = box.SavedSettings();
                 Assert.Equal(false, settings["lastSyncOk"]);
                 Assert.Equal("token_revoked", settings["lastSyncError"]);
 

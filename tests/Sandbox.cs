@@ -54,6 +54,16 @@ namespace ElneTo.Tests
             File.WriteAllText(Path.Combine(Data, "settings.json"), json);
         }
 
+        /// <summary>The settings as the program saved them (read again while it is part-way through writing them).</summary>
+        public Dictionary<string, object> SavedSettings()
+        {
+            return Pages.Pump(() =>
+            {
+                try { return JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(Data, "settings.json"))); }
+                catch (Exception) { return null; }
+            }, saved => saved != null);
+        }
+
         /// <summary>Settings for a started App that asks nothing on start (no welcome, link or hardware prompt), with more fields.</summary>
         public void AppSettings(string site, string more = "")
         {
@@ -203,6 +213,12 @@ namespace ElneTo.Tests
         {
             string page = new WebClient().DownloadString(Url + "/?pair=companion");
             return System.Text.RegularExpressions.Regex.Match(page, "wn_comp_[0-9a-f]{24}").Value;
+        }
+
+        /// <summary>The site's page of what a pairing code's account has synced.</summary>
+        public string LibraryPage(string code)
+        {
+            return new WebClient().DownloadString(Url + "/?pair=" + code);
         }
 
         public void Dispose()

@@ -17,16 +17,6 @@ namespace ElneTo.Tests
     /// <summary>Starting the program (first run, a second start) and the account: pairing, sign-in, unpairing.</summary>
     public class StartAndAccountTests
     {
-        private static Dictionary<string, object> Saved(Sandbox box)
-        {
-            // The program may be part-way through writing it.
-            return Pages.Pump(() =>
-            {
-                try { return JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json"))); }
-                catch (Exception) { return null; }
-            }, saved => saved != null);
-        }
-
         private static string Pushed(WebWindow window, string part)
         {
             string state = Pages.Pump(() => Pages.LastPushed(window), s => s.Contains(part));
@@ -71,7 +61,7 @@ namespace ElneTo.Tests
                         Pages.PostFromPage(welcome, "{\"action\":\"finish\"}");
 
                         Assert.True(welcome.IsDisposed);
-                        Assert.Equal(true, Saved(box)["welcomeDone"]);
+                        Assert.Equal(true, box.SavedSettings()["welcomeDone"]);
                         Assert.NotEqual(scannedBefore, Pages.Pump(() => app.Config.Current.LastScanTime, at => at != scannedBefore));
                         Assert.Contains(Application.OpenForms.OfType<FlyoutWindow>(), panel => panel.Visible);
                     }
@@ -162,8 +152,8 @@ namespace ElneTo.Tests
                     string code = site.NewPairingCode();
                     Pages.PostFromPage(settings, "{\"action\":\"setToken\",\"token\":\"" + code + "\"}");
                     Assert.Contains("\"paired\":true", Pushed(settings, "Paired!"));
-                    Assert.Equal(code, Saved(box)["token"]);
-                    Assert.Contains("Celeste (custom), last played 2026-12-01 20:30:00Z", Pages.Pump(() => new WebClient().DownloadString(site.Url + "/?pair=" + code),
+                    Assert.Equal(code, box.SavedSettings()["token"]);
+                    Assert.Contains("Celeste (custom), last played 2026-12-01 20:30:00Z", Pages.Pump(() => site.LibraryPage(code),
                                                                                                  page => page.Contains("last played")));
 
                     Pages.PostFromPage(settings, "{\"action\":\"startOAuthLogin\",\"provider\":\"steam\"}");
@@ -172,12 +162,12 @@ namespace ElneTo.Tests
                     Assert.Contains("provider=steam&session=", login);
                     new WebClient().DownloadString(login);
                     Assert.Contains("\"userDisplayName\":\"Steam player\"", Pushed(settings, "Signed in as Steam player"));
-                    Assert.StartsWith("wn_usr_", (string)Saved(box)["token"]);
+                    Assert.StartsWith("wn_usr_", (string)box.SavedSettings()["token"]);
 
                     AnswerQuestion("Unpair", "Yes");
                     Pages.PostFromPage(settings, "{\"action\":\"clearToken\"}");
                     Assert.Contains("\"userDisplayName\":null", Pushed(settings, "\"paired\":false"));
-                    Assert.Null(Saved(box)["token"]);
+                    Assert.Null(box.SavedSettings()["token"]);
                 }
                 finally
                 {

@@ -29,7 +29,7 @@ namespace ElneTo.Tests
                     Pages.PostFromPage(settings, "{\"action\":\"setNotifications\",\"on\":false}");
 
                     Assert.Contains("\"notifications\":false", Pages.Pump(() => Pages.LastPushed(settings), s => s.Contains("\"notifications\":false")));
-                    var saved = JsonHelper.DeserializeObject(File.ReadAllText(Path.Combine(box.Data, "settings.json")));
+                    var saved = box.SavedSettings();
                     Assert.Equal(false, saved["notificationsEnabled"]);
                     Assert.False(app.Config.Current.NotificationsEnabled);
                 }
