@@ -53,14 +53,17 @@ namespace ElneTo.Tests
             {
                 Game(box, "Counter-Strike 2");
                 Game(box, "Hollow Knight");
+                Game(box, "Overwatch 2");
                 ConfigManager config = Settings(box, site.Url);
                 DateTime lastPlayed = DateTime.Now.AddHours(-100);
                 config.Current.SetLastPlayed("Counter-Strike 2", lastPlayed);
+                config.Current.SetLastPlayed("Overwatch 2", DateTime.Now);
                 config.Save();
                 var app = new App(false, false);
                 try
                 {
                     WaitForScanAndNews(app, "Counter-Strike 2");
+                    WaitForScanAndNews(app, "Overwatch 2");
                     app.ShowDigest(null);
                     Dictionary<string, object> state = Pages.State(Pages.Open<DigestWindow>(), s => s["selected"] != null);
 
@@ -70,9 +73,17 @@ namespace ElneTo.Tests
                     Assert.Equal(new[] { "Counter-Strike 2 Update: Anubis clipping fixes and sub-tick changes" }, Titles(selected["patches"]));
                     Assert.Equal(2, Rows(selected["articles"]).Count);
                     List<Dictionary<string, object>> games = Rows(state["games"]);
-                    Assert.Equal(new[] { "Counter-Strike 2", "Hollow Knight" }, Titles(state["games"]));
+                    Assert.Equal(new[] { "Counter-Strike 2", "Hollow Knight", "Overwatch 2" }, Titles(state["games"]));
                     Assert.True(1.Equals(games[0]["patches"]) && 2.Equals(games[0]["articles"]));
                     Assert.True(0.Equals(games[1]["patches"]) && 0.Equals(games[1]["articles"]));
+
+                    // Hollow Knight has no site file and is still being fetched when Overwatch 2, which has one, is picked.
+                    DigestWindow digest = Pages.Open<DigestWindow>();
+                    Pages.PostFromPage(digest, "{\"action\":\"selectGame\",\"title\":\"Hollow Knight\"}");
+                    Pages.PostFromPage(digest, "{\"action\":\"selectGame\",\"title\":\"Overwatch 2\"}");
+                    selected = (Dictionary<string, object>)Pages.State(digest, s => true)["selected"];
+                    Assert.Equal("Overwatch 2", selected["title"]);
+                    Assert.Equal(false, selected["loading"]);
                 }
                 finally
                 {

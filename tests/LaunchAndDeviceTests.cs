@@ -145,6 +145,10 @@ namespace ElneTo.Tests
                     Assert.Equal("The update on the site isn't signed by ElneTo, so it wasn't installed.", status);
                     Assert.Equal("last", stamp);
                     Assert.Empty(Directory.GetFiles(Path.Combine(box.Home, ".local", "share", "ElneTo", "update")));
+
+                    Environment.SetEnvironmentVariable("WN_DEV_UPDATE_SITE", null);
+                    Assert.Null(Updater.FindUpdate("http://127.0.0.1:1", "last", out stamp, out status));
+                    Assert.Equal("Updates need an https site address.", status);
                 }
                 finally
                 {

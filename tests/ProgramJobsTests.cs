@@ -39,14 +39,32 @@ namespace ElneTo.Tests
                 File.WriteAllText(Path.Combine(games, "Steamworks Common Redistributables", "vcredist_x64.exe"), "x");
                 box.Settings("{\"customScanFolders\":[" + JsonHelper.Serialize(games) + "]}");
 
+                box.Registry(true, @"SOFTWARE\WOW6432Node\Ubisoft\Launcher\Installs\4311", "InstallDir", box.Dir("ubisoft/Anno 1800") + "/");
+                box.Registry(true, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Call of Duty MW2CR",
+                             "DisplayName", "Call of Duty: Modern Warfare 2 Campaign Remastered", "Publisher", "Activision");
+                string agent = Directory.CreateDirectory("/usr/share/Battle.net/Agent").FullName;   // Mono's CommonApplicationData
+                File.WriteAllText(Path.Combine(agent, "product.db"),
+                    "\n\x0bwow_classic\x12\x0bwow_classic\x1a\x0033C:\\Program Files (x86)\\World of Warcraft\\_classic_\\");
                 string output;
-                Assert.Equal(0, box.Run(out output, "--test-scan"));
+                try
+                {
+                    Assert.Equal(0, box.Run(out output, "--test-scan"));
+                }
+                finally
+                {
+                    Directory.Delete("/usr/share/Battle.net", true);
+                }
 
                 Assert.Contains("[STEAM] Counter-Strike 2 (AppId: 730, Link: steam://rungameid/730)", output);
                 Assert.Contains("[GOG] The Witcher Enhanced Edition", output);
                 Assert.Contains("goggalaxy://openGameView/1207658924", output);
                 Assert.Contains("[CUSTOM] Celeste", output);
                 Assert.DoesNotContain("Redistributables", output);
+                Assert.Contains("[UBISOFT] Anno 1800 (AppId: 4311, Link: uplay://launch/4311/0)", output);
+                Assert.Contains("[BATTLENET] World of Warcraft Classic (AppId: wow_classic, Link: battlenet://WOW_CLASSIC)", output);
+                Assert.DoesNotContain("[BATTLENET] World of Warcraft (", output);
+                Assert.DoesNotContain("Overwatch", output);
+                Assert.Contains("[BATTLENET] Call of Duty: Modern Warfare 2 Campaign Remastered (AppId: lazarus, Link: battlenet://LAZARUS)", output);
             }
         }
 

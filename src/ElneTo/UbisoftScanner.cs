@@ -30,7 +30,7 @@ namespace ElneTo.Scanner
                                 object dirVal = subKey.GetValue("InstallDir");
                                 if (dirVal == null) continue;
 
-                                string installDir = dirVal.ToString().TrimEnd('\\');
+                                string installDir = dirVal.ToString().TrimEnd('\\', '/');
                                 string dirName = Path.GetFileName(installDir);
                                 if (string.IsNullOrEmpty(dirName)) continue;
 

@@ -225,6 +225,10 @@ namespace ElneTo.ProcessManagement {
                 System.DateTime lastTime;
                 if (_lastNotifiedTimes.TryGetValue(matchedGame.Title, out lastTime)) {
                     if ((System.DateTime.Now - lastTime).TotalSeconds < 60) {
+                        // A relaunch this soon goes on as the same session: watched, but not started again.
+                        _activeGames.Add(matchedGame.Title);
+                        CurrentGame = matchedGame;
+                        AdjustPollInterval();
                         return;
                     }
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using ElneTo.Common;
 
@@ -87,7 +88,7 @@ namespace ElneTo.Scanner
 
                     if (seenTitles.Contains(title)) continue;
 
-                    if (content.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (Regex.IsMatch(content, @"\b" + Regex.Escape(key) + @"\b", RegexOptions.IgnoreCase))
                     {
                         seenTitles.Add(title);
 
@@ -133,70 +134,77 @@ namespace ElneTo.Scanner
 
                         foreach (var subName in rk.GetSubKeyNames())
                         {
-                            using (var sub = rk.OpenSubKey(subName))
+                            try
                             {
-                                if (sub == null) continue;
+                                using (var sub = rk.OpenSubKey(subName))
+                                {
+                                    if (sub == null) continue;
 
-                                object dnObj = sub.GetValue("DisplayName");
-                                if (dnObj == null) continue;
+                                    object dnObj = sub.GetValue("DisplayName");
+                                    if (dnObj == null) continue;
 
-                                string displayName = dnObj.ToString();
+                                    string displayName = dnObj.ToString();
                                 
-                                string publisher = sub.GetValue("Publisher")?.ToString() ?? "";
-                                string installLoc = sub.GetValue("InstallLocation")?.ToString() ?? "";
+                                    string publisher = sub.GetValue("Publisher")?.ToString() ?? "";
+                                    string installLoc = sub.GetValue("InstallLocation")?.ToString() ?? "";
 
-                                if (!(publisher.IndexOf("Blizzard", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                      publisher.IndexOf("Activision", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                      installLoc.IndexOf("Battle.net", StringComparison.OrdinalIgnoreCase) >= 0))
-                                {
-                                    continue;
-                                }
-
-                                if (displayName.IndexOf("Battle.net", StringComparison.OrdinalIgnoreCase) >= 0)
-                                {
-                                    continue; 
-                                }
-
-                                if (seenTitles.Contains(displayName)) continue;
-                                seenTitles.Add(displayName);
-
-                                string appId = "unknown";
-                                foreach (var kvp in ProductTitles)
-                                {
-                                    if (displayName.IndexOf(kvp.Value, StringComparison.OrdinalIgnoreCase) >= 0)
+                                    if (!(publisher.IndexOf("Blizzard", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                          publisher.IndexOf("Activision", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                          installLoc.IndexOf("Battle.net", StringComparison.OrdinalIgnoreCase) >= 0))
                                     {
-                                        appId = kvp.Key;
-                                        break;
+                                        continue;
                                     }
-                                }
 
-                                var game = new DetectedGame
-                                {
-                                    Id = $"bnet-{(appId != "unknown" ? appId : displayName.ToLowerInvariant().Replace(" ", "-"))}",
-                                    Title = displayName,
-                                    Launcher = "battlenet",
-                                    AppId = appId,
-                                    InstallPath = installLoc,
-                                    LaunchUri = appId != "unknown" ? $"battlenet://{appId.ToUpperInvariant()}" : null
-                                };
-
-                                
-                                if (!string.IsNullOrEmpty(installLoc) && Directory.Exists(installLoc))
-                                {
-                                    try
+                                    if (displayName.IndexOf("Battle.net", StringComparison.OrdinalIgnoreCase) >= 0)
                                     {
-                                        var exes = Directory.GetFiles(installLoc, "*.exe", SearchOption.TopDirectoryOnly);
-                                        foreach (var exe in exes)
+                                        continue; 
+                                    }
+
+                                    if (seenTitles.Contains(displayName)) continue;
+                                    seenTitles.Add(displayName);
+
+                                    string appId = "unknown";
+                                    foreach (var kvp in ProductTitles)
+                                    {
+                                        if (displayName.IndexOf(kvp.Value, StringComparison.OrdinalIgnoreCase) >= 0 &&
+                                            (appId == "unknown" || kvp.Value.Length > ProductTitles[appId].Length))
                                         {
-                                            game.ProcessNames.Add(Path.GetFileNameWithoutExtension(exe));
-                                            if (string.IsNullOrEmpty(game.ExecutablePath))
-                                                game.ExecutablePath = exe;
+                                            appId = kvp.Key;
                                         }
                                     }
-                                    catch { }
-                                }
 
-                                games.Add(game);
+                                    var game = new DetectedGame
+                                    {
+                                        Id = $"bnet-{(appId != "unknown" ? appId : displayName.ToLowerInvariant().Replace(" ", "-"))}",
+                                        Title = displayName,
+                                        Launcher = "battlenet",
+                                        AppId = appId,
+                                        InstallPath = installLoc,
+                                        LaunchUri = appId != "unknown" ? $"battlenet://{appId.ToUpperInvariant()}" : null
+                                    };
+
+                                
+                                    if (!string.IsNullOrEmpty(installLoc) && Directory.Exists(installLoc))
+                                    {
+                                        try
+                                        {
+                                            var exes = Directory.GetFiles(installLoc, "*.exe", SearchOption.TopDirectoryOnly);
+                                            foreach (var exe in exes)
+                                            {
+                                                game.ProcessNames.Add(Path.GetFileNameWithoutExtension(exe));
+                                                if (string.IsNullOrEmpty(game.ExecutablePath))
+                                                    game.ExecutablePath = exe;
+                                            }
+                                        }
+                                        catch { }
+                                    }
+
+                                    games.Add(game);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Warn($"Error reading Battle.net uninstall entry {subName}: {ex.Message}");
                             }
                         }
                     }

@@ -42,7 +42,7 @@ namespace ElneTo.Scanner
                                 if (subKey == null) continue;
 
                                 object pathObj = subKey.GetValue("Install Dir") ?? subKey.GetValue("InstallDir");
-                                string installDir = pathObj != null ? pathObj.ToString().TrimEnd('\\') : "";
+                                string installDir = pathObj != null ? pathObj.ToString().TrimEnd('\\', '/') : "";
 
                                 if (string.IsNullOrEmpty(installDir)) continue;
 
@@ -97,34 +97,41 @@ namespace ElneTo.Scanner
                 var dirs = Directory.GetDirectories(localContentPath);
                 foreach (var dir in dirs)
                 {
-                    string offerId = Path.GetFileName(dir);
-                    if (!seenIds.Contains(offerId))
+                    try
                     {
-                        var manifests = Directory.GetFiles(dir, "*.mfst");
-                        if (manifests.Length > 0)
+                        string offerId = Path.GetFileName(dir);
+                        if (!seenIds.Contains(offerId))
                         {
-                            string content = File.ReadAllText(manifests[0]);
-                            string title = offerId;
-
-                            int titleIndex = content.IndexOf("title=", StringComparison.OrdinalIgnoreCase);
-                            if (titleIndex >= 0)
+                            var manifests = Directory.GetFiles(dir, "*.mfst");
+                            if (manifests.Length > 0)
                             {
-                                int endIndex = content.IndexOf('&', titleIndex);
-                                if (endIndex < 0) endIndex = content.Length;
-                                string encoded = content.Substring(titleIndex + 6, endIndex - (titleIndex + 6));
-                                title = Uri.UnescapeDataString(encoded);
+                                string content = File.ReadAllText(manifests[0]);
+                                string title = offerId;
+
+                                int titleIndex = content.IndexOf("title=", StringComparison.OrdinalIgnoreCase);
+                                if (titleIndex >= 0)
+                                {
+                                    int endIndex = content.IndexOf('&', titleIndex);
+                                    if (endIndex < 0) endIndex = content.Length;
+                                    string encoded = content.Substring(titleIndex + 6, endIndex - (titleIndex + 6));
+                                    title = Uri.UnescapeDataString(encoded);
+                                }
+
+                                seenIds.Add(offerId);
+                                games.Add(new DetectedGame
+                                {
+                                    Id = $"ea-{offerId}",
+                                    Title = title,
+                                    Launcher = "ea",
+                                    AppId = offerId,
+                                    LaunchUri = $"origin2://game/launch?offerId={offerId}"
+                                });
                             }
-
-                            seenIds.Add(offerId);
-                            games.Add(new DetectedGame
-                            {
-                                Id = $"ea-{offerId}",
-                                Title = title,
-                                Launcher = "ea",
-                                AppId = offerId,
-                                LaunchUri = $"origin2://game/launch?offerId={offerId}"
-                            });
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warn($"Error reading Origin LocalContent {dir}: {ex.Message}");
                     }
                 }
             }

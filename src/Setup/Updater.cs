@@ -73,7 +73,7 @@ namespace ElneTo.Setup
         public static string UpdateSite(string siteUrl)
         {
             var dev = Environment.GetEnvironmentVariable("WN_DEV_UPDATE_SITE");
-            return string.IsNullOrEmpty(dev) ? "https://portal.example" : dev;
+            return string.IsNullOrEmpty(dev) ? siteUrl : dev;
         }
 
         private static string TestDir
@@ -94,7 +94,7 @@ namespace ElneTo.Setup
         {
             newStamp = lastStamp;
             status = null;
-            var url = UpdateUrl();
+            var url = SetupUrl(UpdateSite(siteUrl));
             if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 status = "Updates need an https site address.";

@@ -2057,6 +2057,7 @@ namespace ElneTo
                     _updateTimer.Dispose();
                 }
                 _watcher.Dispose();
+                _libraryWatcher.Dispose();
                 News.Dispose();
                 _tray.Dispose();
                 Form[] all = { _flyout, _toast, _settings, _digest, _welcome, _main };

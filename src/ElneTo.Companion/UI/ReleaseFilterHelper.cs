@@ -60,8 +60,8 @@ namespace ElneTo.UI
 
                 // Whole-title equality or containment either direction.
                 if (rn.Equals(libN, StringComparison.OrdinalIgnoreCase)) return true;
-                if (rn.IndexOf(libN, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    libN.IndexOf(rn, StringComparison.OrdinalIgnoreCase) >= 0)
+                if ((" " + rn + " ").IndexOf(" " + libN + " ", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    (" " + libN + " ").IndexOf(" " + rn + " ", StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
 
                 // Shared franchise/brand tag.
@@ -100,7 +100,7 @@ namespace ElneTo.UI
             if (normalized.Contains("call of duty") || normalized.Contains("warzone") ||
                 normalized.Contains("modern warfare") || normalized.Contains("black ops"))
                 return "cod";
-            if (normalized.Contains("grand theft auto") || normalized.Contains("gta"))
+            if (normalized.Contains("grand theft auto") || Regex.IsMatch(normalized, @"\bgta\b"))
                 return "gta";
             if (normalized.Contains("monster hunter") || normalized.Contains("mh wilds") || normalized.Contains("mh world"))
                 return "monsterhunter";
@@ -115,7 +115,7 @@ namespace ElneTo.UI
             if (normalized.Contains("dragon quest")) return "dragonquest";
             if (normalized.Contains("tomb raider")) return "tombraider";
             if (normalized.Contains("god of war")) return "gow";
-            if (normalized.Contains("persona")) return "persona";
+            if (Regex.IsMatch(normalized, @"\bpersona\b")) return "persona";
             if (normalized.Contains("pokemon") || normalized.Contains("pokémon")) return "pokemon";
             if (normalized.Contains("state of decay")) return "stateofdecay";
             if (normalized.Contains("kingdom hearts")) return "kingdomhearts";

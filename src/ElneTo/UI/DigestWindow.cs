@@ -54,6 +54,7 @@ namespace ElneTo.UI
         {
             var app = App.Instance;
             var game = app.FindGame(_selected);
+            _loading = false;
             if (game == null || app.GetDigest(game).HasSiteFile)
                 return;
             _loading = true;

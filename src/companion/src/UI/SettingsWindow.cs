@@ -493,12 +493,12 @@ namespace ElneTo.UI
                         string dir = Path.GetDirectoryName(SelfInstall.CurrentExe) ?? "";
                         string unins = Path.Combine(dir, "unins000.exe");
                         if (File.Exists(unins))
-                            Process.Start(new ProcessStartInfo(unins) { UseShellExecute = true });
+                            using (Process.Start(new ProcessStartInfo(unins) { UseShellExecute = true })) { }
                         else
-                            Process.Start(new ProcessStartInfo("ms-settings:appsfeatures")
+                            using (Process.Start(new ProcessStartInfo("ms-settings:appsfeatures")
                             {
                                 UseShellExecute = true
-                            });
+                            })) { }
                     }
                     catch (Exception ex) { Logger.Error("Uninstall start failed", ex); }
                     break;
