@@ -210,6 +210,7 @@ namespace ElneTo.ProcessManagement {
             if (string.IsNullOrEmpty(processName) || ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(processName)) return;
 
             ElneTo.Common.DetectedGame matchedGame = null;
+            bool sameSession = false;
 
             lock (_lock) {
                 _runningProcesses.Add(processName);
@@ -226,20 +227,19 @@ namespace ElneTo.ProcessManagement {
                 if (_lastNotifiedTimes.TryGetValue(matchedGame.Title, out lastTime)) {
                     if ((System.DateTime.Now - lastTime).TotalSeconds < 60) {
                         // A relaunch this soon goes on as the same session: watched, but not started again.
-                        _activeGames.Add(matchedGame.Title);
-                        CurrentGame = matchedGame;
-                        AdjustPollInterval();
-                        return;
+                        sameSession = true;
                     }
                 }
 
                 _activeGames.Add(matchedGame.Title);
-                _lastNotifiedTimes[matchedGame.Title] = System.DateTime.Now;
+                if (!sameSession)
+                    _lastNotifiedTimes[matchedGame.Title] = System.DateTime.Now;
                 CurrentGame = matchedGame;
                 AdjustPollInterval();
             }
 
-            TriggerGameStarted(matchedGame);
+            if (!sameSession)
+                TriggerGameStarted(matchedGame);
         }
 
         private void TriggerGameStarted(ElneTo.Common.DetectedGame game) {
