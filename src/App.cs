@@ -494,7 +494,7 @@ namespace ElneTo
 
         public static string DeviceNewsUrl(string site, List<string> encoded)
         {
-            string baseUrl = (string.IsNullOrEmpty(site) ? "https://app.elneto.example" : site).TrimEnd('/');
+            string baseUrl = (string.IsNullOrEmpty(site) ? SiteApiClient.DefaultSiteUrl : site).TrimEnd('/');
             // Re-encode through HardwareDevice so only clean tokens survive, capped at 40.
             List<string> tokens = new List<string>();
             if (encoded != null)
@@ -518,7 +518,7 @@ namespace ElneTo
 
         public static string DriverNewsUrl(string site, List<string> ids)
         {
-            string baseUrl = (string.IsNullOrEmpty(site) ? "https://app.elneto.example" : site).TrimEnd('/');
+            string baseUrl = (string.IsNullOrEmpty(site) ? SiteApiClient.DefaultSiteUrl : site).TrimEnd('/');
             List<string> clean = new List<string>();
             if (ids != null)
             {
@@ -1250,7 +1250,7 @@ namespace ElneTo
                 LauncherInfo info = LauncherDispatcher.GetInfo(game.Launcher);
                 string site = Config.Current.SiteUrl;
                 string patchUrl = string.Format("{0}/?game={1}&filter=patches",
-                    (string.IsNullOrEmpty(site) ? "https://app.elneto.example" : site).TrimEnd('/'),
+                    (string.IsNullOrEmpty(site) ? SiteApiClient.DefaultSiteUrl : site).TrimEnd('/'),
                     Uri.EscapeDataString(game.Title));
 
                 ToastSpec spec = new ToastSpec
@@ -1984,7 +1984,7 @@ namespace ElneTo
 
         public void OpenCalendarPage()
         {
-            string baseUrl = (Config.Current.SiteUrl ?? "https://app.elneto.example").TrimEnd('/');
+            string baseUrl = (Config.Current.SiteUrl ?? SiteApiClient.DefaultSiteUrl).TrimEnd('/');
             WebWindow.OpenWebLink(baseUrl + "/?view=calendar");
         }
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using ElneTo.Common;
+using ElneTo.Network;
 
 namespace ElneTo.Setup
 {
@@ -122,7 +123,7 @@ namespace ElneTo.Setup
                 {
                     var head = (HttpWebRequest)WebRequest.Create(url);          
                     head.Method = "HEAD"; head.Timeout = 10000;
-                    head.AllowAutoRedirect = false; head.UserAgent = "MelleVex/1.0";
+                    head.AllowAutoRedirect = false; head.UserAgent = SiteApiClient.UserAgent;
                     using (var resp = (HttpWebResponse)head.GetResponse())
                     {
                         if (resp.StatusCode != HttpStatusCode.OK ||
@@ -134,7 +135,7 @@ namespace ElneTo.Setup
                     { status = "Up to date (version " + Current.ToString(3) + ")."; return null; }
 
                     var get = (HttpWebRequest)WebRequest.Create(url);
-                    get.Timeout = 60000; get.AllowAutoRedirect = false; get.UserAgent = "MelleVex/1.0";
+                    get.Timeout = 60000; get.AllowAutoRedirect = false; get.UserAgent = SiteApiClient.UserAgent;
                     using (var resp = (HttpWebResponse)get.GetResponse())
                     {
                         if (resp.StatusCode != HttpStatusCode.OK)
@@ -155,7 +156,7 @@ namespace ElneTo.Setup
                         }
                     }
                     var hs = (HttpWebRequest)WebRequest.Create(url + ".sig");
-                    hs.Timeout = 10000; hs.AllowAutoRedirect = false; hs.UserAgent = "MelleVex/1.0";
+                    hs.Timeout = 10000; hs.AllowAutoRedirect = false; hs.UserAgent = SiteApiClient.UserAgent;
                     try
                     {
                         using (var r = (HttpWebResponse)hs.GetResponse())

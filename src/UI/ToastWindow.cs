@@ -52,7 +52,7 @@ namespace ElneTo.UI
         private readonly Timer _safety = new Timer();   // hides a toast whose page stopped responding
 
         public ToastWindow()
-            : base("toast.html", WindowKind.Toast, new Size(460, 172))
+            : base("toast.html", WindowKind.Toast, new Size(LogicalWidth, LogicalHeight))
         {
             _slide.Tick += delegate
             {
@@ -81,9 +81,9 @@ namespace ElneTo.UI
         // Also refuse WM_MOUSEACTIVATE so clicks don't activate the window.
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 0x0021)   // WM_MOUSEACTIVATE
+            if (m.Msg == Native.WM_MOUSEACTIVATE)
             {
-                m.Result = (IntPtr)3;   // MA_NOACTIVATE - dispatch the click without activating
+                m.Result = (IntPtr)Native.MA_NOACTIVATE;   // dispatch the click without activating
                 return;
             }
             base.WndProc(ref m);
