@@ -627,22 +627,22 @@ namespace ElneTo
                 {
                     if (status.Ok)
                     {
-                        AppConfig cfgRef = Config.Current;
-                        cfgRef.Token = token;
-                        cfgRef.LastSyncError = null;
-                        cfgRef.LastSyncOk = false;
-                        cfgRef.LastSyncMessage = null;
-                        cfgRef.LastSyncHash = null;
+                        AppConfig cfg = Config.Current;
+                        cfg.Token = token;
+                        cfg.LastSyncError = null;
+                        cfg.LastSyncOk = false;
+                        cfg.LastSyncMessage = null;
+                        cfg.LastSyncHash = null;
                         if (!string.IsNullOrEmpty(status.ColorTheme))
                         {
-                            cfgRef.ColorTheme = status.ColorTheme;
+                            cfg.ColorTheme = status.ColorTheme;
                             if (!string.IsNullOrEmpty(status.FontId))
                             {
-                                cfgRef.FontId = status.FontId;
+                                cfg.FontId = status.FontId;
                             }
                             if (status.ThemeUpdatedAt > 0)
                             {
-                                cfgRef.ThemeUpdatedAt = status.ThemeUpdatedAt;
+                                cfg.ThemeUpdatedAt = status.ThemeUpdatedAt;
                             }
                         }
                         Config.Save();
@@ -1817,10 +1817,10 @@ namespace ElneTo
         public static List<object> BuildGamesList(List<DetectedGame> library, DetectedGame running,
                                                   NewsSnapshot snap, List<PendingUpdate> pending, AppConfig config)
         {
-            List<object> out1 = new List<object>();
+            List<object> empty = new List<object>();
             if (library == null)
             {
-                return out1;
+                return empty;
             }
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
             foreach (DetectedGame g in library)

@@ -470,7 +470,7 @@ namespace ElneTo.Network
             if (data == null) return result;
             object listObj;
             if (!data.TryGetValue("items", out listObj) || !(listObj is List<object>)) return result;
-            long nowMs = DateTimeOffsetNowMs();
+            long nowMs = NowMs();
             foreach (object o in (List<object>)listObj)
             {
                 var m = o as Dictionary<string, object>;
@@ -577,8 +577,8 @@ namespace ElneTo.Network
                 DateTime when;
                 if (!DateTime.TryParseExact(iso, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out when)) continue;
-                int days2 = (when.Date - today).Days;
-                if (days2 < 0 || days2 > days) continue;
+                int daysRemaining = (when.Date - today).Days;
+                if (daysRemaining < 0 || daysRemaining > days) continue;
 
                 string image = Get(m, "imageUrl");
                 string page = Get(m, "sourceUrl");
@@ -591,7 +591,7 @@ namespace ElneTo.Network
                     GameTitle = title,
                     DateString = Get(m, "date") ?? iso,
                     ExactDate = when,
-                    DaysRemaining = days2,
+                    DaysRemaining = daysRemaining,
                     ImageUrl = image != null && image.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? image : null,
                     Url = where,
                     Type = kind,
@@ -609,7 +609,7 @@ namespace ElneTo.Network
                    (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp);
         }
 
-        private static long DateTimeOffsetNowMs() =>
+        private static long NowMs() =>
             (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
         private static string Get(Dictionary<string, object> d, string key)
         {

@@ -27,19 +27,19 @@ namespace ElneTo.Scanner {
         public string Id = "";
         public string Class = "";
         public string Name = "";
-        public string BusName = "";
+        public string BusReportedName = "";
         public string DriverVersion = "";
         public string DriverDate = "";
         public string DriverProvider = "";
 
         public PnpRow() {}
 
-        public PnpRow(string id, string cls, string name, string busName) {
-            Id = id ?? ""; Class = cls ?? ""; Name = name ?? ""; BusName = busName ?? "";
+        public PnpRow(string id, string cls, string name, string busReportedName) {
+            Id = id ?? ""; Class = cls ?? ""; Name = name ?? ""; BusReportedName = busReportedName ?? "";
         }
 
-        public PnpRow(string id, string cls, string name, string busName, string version, string date, string provider) {
-            Id = id ?? ""; Class = cls ?? ""; Name = name ?? ""; BusName = busName ?? "";
+        public PnpRow(string id, string cls, string name, string busReportedName, string version, string date, string provider) {
+            Id = id ?? ""; Class = cls ?? ""; Name = name ?? ""; BusReportedName = busReportedName ?? "";
             DriverVersion = version ?? ""; DriverDate = date ?? ""; DriverProvider = provider ?? "";
         }
     }

@@ -55,9 +55,9 @@ namespace ElneTo.Scanner
             string[] parts = rawVersion.Trim().Split('.');
             if (parts.Length != 4) return rawVersion;
 
-            long branch, major, mmdd, mmyy;
-            if (!long.TryParse(parts[0], out branch) ||
-                !long.TryParse(parts[1], out major) ||
+            long major, minor, mmdd, mmyy;
+            if (!long.TryParse(parts[0], out major) ||
+                !long.TryParse(parts[1], out minor) ||
                 !long.TryParse(parts[2], out mmdd) ||
                 !long.TryParse(parts[3], out mmyy))
                 return rawVersion;
@@ -155,9 +155,9 @@ namespace ElneTo.Scanner
                 // vendor hex digits.
                 string s = (raw ?? "").ToUpperInvariant();
                 string name = s.Contains("|") ? s.Substring(s.IndexOf('|') + 1) : "";
-                Match vv = Regex.Match(s, @"VID_([0-9A-F]{4})");
-                Match vb = Regex.Match(s, @"VID&[0-9A-F]{4}([0-9A-F]{4})");
-                string vid = vv.Success ? vv.Groups[1].Value : (vb.Success ? vb.Groups[1].Value : "");
+                Match usbVid = Regex.Match(s, @"VID_([0-9A-F]{4})");
+                Match btVid = Regex.Match(s, @"VID&[0-9A-F]{4}([0-9A-F]{4})");
+                string vid = usbVid.Success ? usbVid.Groups[1].Value : (btVid.Success ? btVid.Groups[1].Value : "");
                 switch (vid)
                 {
                     case "046D": ids.Add("logitech"); break;
@@ -308,16 +308,16 @@ namespace ElneTo.Scanner
         // FriendlyName and then the DeviceDesc text.
         private static string BusReportedName(RegistryKey inst)
         {
-            string bt = "";
+            string name = "";
             try
             {
                 using (RegistryKey p = OpenSub(inst, @"Properties\{540b947e-8b40-45bc-a8a2-6a0b894cbda2}\0004"))
-                    bt = p == null ? "" : Str(p, "") ?? "";
+                    name = p == null ? "" : Str(p, "") ?? "";
             }
-            catch { bt = ""; }
-            if (bt != "") return bt;
-            try { bt = Str(inst, "FriendlyName") ?? ""; } catch { bt = ""; }
-            if (bt != "") return bt;
+            catch { name = ""; }
+            if (name != "") return name;
+            try { name = Str(inst, "FriendlyName") ?? ""; } catch { name = ""; }
+            if (name != "") return name;
             try
             {
                 string desc = Str(inst, "DeviceDesc") ?? "";
@@ -470,7 +470,7 @@ namespace ElneTo.Scanner
         // driver details.
         private static void CollectDevices(HardwareFacts f)
         {
-            int busNames = 0;
+            int busNamesRead = 0;
             foreach (string busName in new[] { "USB", "HID", "BTH", "HDAUDIO", "PCI" })
             {
                 using (RegistryKey bus = Open(@"SYSTEM\CurrentControlSet\Enum\" + busName))
@@ -493,22 +493,22 @@ namespace ElneTo.Scanner
                                         string fName = Str(k, "FriendlyName");
                                         if (fName == "") fName = CleanDeviceName(Str(k, "DeviceDesc"));
                                         string cls = Str(k, "Class");
-                                        bool usbBus = path.IndexOf("VID", StringComparison.OrdinalIgnoreCase) >= 0;
+                                        bool hasVendorId = path.IndexOf("VID", StringComparison.OrdinalIgnoreCase) >= 0;
                                         // Xbox names stay recorded even when
                                         // the path carries no vendor id.
-                                        if (usbBus || fName.IndexOf("Xbox", StringComparison.OrdinalIgnoreCase) >= 0)
+                                        if (hasVendorId || fName.IndexOf("Xbox", StringComparison.OrdinalIgnoreCase) >= 0)
                                             f.Usb.Add(path + "|" + fName);
-                                        bool mediaClass = !usbBus && Is(cls, "MEDIA");
-                                        if (!usbBus && !mediaClass) continue;
+                                        bool mediaClass = !hasVendorId && Is(cls, "MEDIA");
+                                        if (!hasVendorId && !mediaClass) continue;
                                         // The bus-reported name, read for
                                         // whole USB devices (not their
                                         // interfaces), the first 60 only.
                                         string busReported = "";
-                                        if (usbBus && busName == "USB"
+                                        if (hasVendorId && busName == "USB"
                                             && path.IndexOf("&MI_", StringComparison.OrdinalIgnoreCase) < 0
-                                            && busNames < 60)
+                                            && busNamesRead < 60)
                                         {
-                                            busNames++;
+                                            busNamesRead++;
                                             busReported = BusReportedName(k);
                                         }
                                         string dVer, dDate, dProv;
@@ -643,8 +643,8 @@ namespace ElneTo.Scanner
         {
             string n = Clean(name);
             if (n == "") return true;
-            foreach (string raw in Regex.Split(n, @"[^A-Za-z0-9]+"))
-                if (raw != "" && !Filler.Contains(raw)) return false;
+            foreach (string word in Regex.Split(n, @"[^A-Za-z0-9]+"))
+                if (word != "" && !Filler.Contains(word)) return false;
             return true;
         }
 
@@ -838,20 +838,20 @@ namespace ElneTo.Scanner
                 {
                     if (Is(r.Class, "MEDIA"))
                     {
-                        string drivers = Clean(r.Name);
-                        if (drivers != "" && !Has(drivers, "nvidia|amd high definition|display audio|intel.*(smart sound|display)|virtual|steam streaming|nahimic|sonic studio|voicemeeter|vb-audio|oculus|ndi"))
-                            Add(list, "audio", Has(drivers, "realtek") ? "realtek" : "", drivers);
+                        string mediaName = Clean(r.Name);
+                        if (mediaName != "" && !Has(mediaName, "nvidia|amd high definition|display audio|intel.*(smart sound|display)|virtual|steam streaming|nahimic|sonic studio|voicemeeter|vb-audio|oculus|ndi"))
+                            Add(list, "audio", Has(mediaName, "realtek") ? "realtek" : "", mediaName);
                     }
                     continue;
                 }
-                List<PnpRow> rows1;
-                if (!byProduct.TryGetValue(vp, out rows1))
+                List<PnpRow> rows;
+                if (!byProduct.TryGetValue(vp, out rows))
                 {
-                    rows1 = new List<PnpRow>();
-                    byProduct[vp] = rows1;
+                    rows = new List<PnpRow>();
+                    byProduct[vp] = rows;
                     productOrder.Add(vp);
                 }
-                rows1.Add(r);
+                rows.Add(r);
             }
             foreach (string vp in productOrder)
             {
@@ -868,7 +868,7 @@ namespace ElneTo.Scanner
                     else if (Is(c, "XnaComposite") || Is(c, "XboxComposite") || Has(r.Name, "game controller|gamepad|joystick")) gamepad = true;
                     else if (Is(c, "Camera") || Is(c, "Image")) imaging = true;
                     else if (Is(c, "DiskDrive") || Is(c, "WPD") || Is(c, "Printer") || Is(c, "SmartCardReader") || Is(c, "Biometric")) storage = true;
-                    foreach (string cand in new string[] { r.BusName, r.Name }) // the bus-reported name before the PnP name
+                    foreach (string cand in new string[] { r.BusReportedName, r.Name }) // the bus-reported name before the PnP name
                         if (!IsGenericName(cand) && Clean(cand).Length > name.Length)
                             name = Clean(cand);
                     if (ver == "" && !string.IsNullOrEmpty(r.DriverVersion)) ver = r.DriverVersion;
@@ -877,12 +877,12 @@ namespace ElneTo.Scanner
                 if (imaging || storage) continue;
                 // Every name of the product, for the kind checks; lighting,
                 // fan and hub gear is not taken for a gamepad.
-                string pyld = name + " " + string.Join(" ", rows.ConvertAll(delegate(PnpRow r) { return r.Name + " " + r.BusName; }).ToArray());
-                bool lit = Has(pyld, @"\bled\b|\brgb\b|argb|aura|lighting|\bfans?\b|cooler|\bpump\b|\baio\b|commander|\bhub\b|bridge|polychrome|mystic light|power supply|\bpsu\b|\bups\b|charging|charger");
+                string allNames = name + " " + string.Join(" ", rows.ConvertAll(delegate(PnpRow r) { return r.Name + " " + r.BusReportedName; }).ToArray());
+                bool lit = Has(allNames, @"\bled\b|\brgb\b|argb|aura|lighting|\bfans?\b|cooler|\bpump\b|\baio\b|commander|\bhub\b|bridge|polychrome|mystic light|power supply|\bpsu\b|\bups\b|charging|charger");
                 string kind, brand;
-                if (Has(pyld, @"\bwheel\b|racing|\bG(29|92[03])\b|fanatec|thrustmaster|moza"))
+                if (Has(allNames, @"\bwheel\b|racing|\bG(29|92[03])\b|fanatec|thrustmaster|moza"))
                     kind = "wheel";
-                else if (gamepad || (!lit && Has(pyld, "controller|gamepad|dualsense|dualshock|xbox|joy-?con")))
+                else if (gamepad || (!lit && Has(allNames, "controller|gamepad|dualsense|dualshock|xbox|joy-?con")))
                     kind = "gamepad";
                 else if (Has(name, "headset|headphone|earbuds"))
                     kind = "headset";
@@ -891,7 +891,7 @@ namespace ElneTo.Scanner
                 else if (Has(name, @"\bmouse\b|\bmice\b"))
                     kind = "mouse";
                 else if (audio && !mouse && !keys)
-                    kind = Has(pyld, @"\bmic\b|microphone|yeti|\bwave\b|quadcast|seiren") ? "audio" : "headset";
+                    kind = Has(allNames, @"\bmic\b|microphone|yeti|\bwave\b|quadcast|seiren") ? "audio" : "headset";
                 else if (keys && !mouse)
                     kind = "keyboard";
                 else if (mouse && !keys)
@@ -910,7 +910,7 @@ namespace ElneTo.Scanner
                 }
                 else
                     continue; // no peripheral class
-                brand = UsbBrand(vid, kind, name + " " + pyld);
+                brand = UsbBrand(vid, kind, name + " " + allNames);
                 if (kind == "audio" && brand == "realtek") brand = "";
                 if (name == "")
                 {

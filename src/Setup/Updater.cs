@@ -155,11 +155,11 @@ namespace ElneTo.Setup
                             }
                         }
                     }
-                    var hs = (HttpWebRequest)WebRequest.Create(url + ".sig");
-                    hs.Timeout = 10000; hs.AllowAutoRedirect = false; hs.UserAgent = SiteApiClient.UserAgent;
+                    var sigRequest = (HttpWebRequest)WebRequest.Create(url + ".sig");
+                    sigRequest.Timeout = 10000; sigRequest.AllowAutoRedirect = false; sigRequest.UserAgent = SiteApiClient.UserAgent;
                     try
                     {
-                        using (var r = (HttpWebResponse)hs.GetResponse())
+                        using (var r = (HttpWebResponse)sigRequest.GetResponse())
                         using (var sr = new StreamReader(r.GetResponseStream()))
                             sig = r.StatusCode == HttpStatusCode.OK ? sr.ReadToEnd() : null;
                     }

@@ -25,11 +25,11 @@ namespace ElneTo.UI
         /// <summary>Pending-update payload for the page.</summary>
         public static List<object> UpdatesJson(List<PendingUpdate> list)
         {
-            var a = new List<object>();
+            var result = new List<object>();
             foreach (var u in list)
             {
                 var li = LauncherDispatcher.GetInfo(u.Launcher);
-                a.Add(new Dictionary<string, object>
+                result.Add(new Dictionary<string, object>
                 {
                     { "key", u.Key },
                     { "title", u.Title },
@@ -44,7 +44,7 @@ namespace ElneTo.UI
                     { "hasNotes", u.NotesUrl != null }
                 });
             }
-            return a;
+            return result;
         }
 
         // The whole dashboard state — main.js renders its tabs from this one snapshot.

@@ -11,7 +11,7 @@ namespace ElneTo.UI
     /// </summary>
     public static class MetaLookupHelper
     {
-        public static readonly List<MetaSite> TheThreeMetaSites = new List<MetaSite>
+        public static readonly List<MetaSite> WarzoneMetaSites = new List<MetaSite>
         {
             new MetaSite("WZStats",        "https://wzstats.gg",        "Warzone meta weapon rankings & loadouts"),
             new MetaSite("TrueGameData",   "https://truegamedata.com",  "Weapon stats, damage charts & TTK calculator"),
@@ -21,7 +21,7 @@ namespace ElneTo.UI
         private static readonly Dictionary<string, List<MetaSite>> GameMetaSites =
             new Dictionary<string, List<MetaSite>>(StringComparer.OrdinalIgnoreCase)
             {
-                { "Call of Duty: Warzone", TheThreeMetaSites }
+                { "Call of Duty: Warzone", WarzoneMetaSites }
             };
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace ElneTo.UI
                 gameTitle.IndexOf("Black Ops",   StringComparison.OrdinalIgnoreCase) >= 0 ||
                 gameTitle.IndexOf("Modern Warfare", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                return TheThreeMetaSites;
+                return WarzoneMetaSites;
             }
 
             foreach (var kv in GameMetaSites)

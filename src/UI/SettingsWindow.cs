@@ -100,10 +100,10 @@ namespace ElneTo.UI
                 ? ((isUser ? "wn_usr_••••••••" : "wn_comp_••••••••") + tokenNow.Substring(tokenNow.Length - 4))
                 : tokenNow;
 
-            List<object> laList = new List<object>();
+            List<object> launcherSettingsList = new List<object>();
             foreach (LauncherInfo li in LauncherDispatcher.AllLaunchers)
             {
-                laList.Add(new Dictionary<string, object>
+                launcherSettingsList.Add(new Dictionary<string, object>
                 {
                     { "id", li.Id },
                     { "name", li.DisplayName },
@@ -159,7 +159,7 @@ namespace ElneTo.UI
                 { "ignoredGames", ignored },
                 { "protocolOn", !cfg.ProtocolDisabled && ProtocolManager.IsRegisteredToThisExe(null) },
                 { "remindAutoDownloads", cfg.RemindAutoDownloads },
-                { "launcherSettingsList", laList },
+                { "launcherSettingsList", launcherSettingsList },
                 { "startup", ConfigManager.IsStartupRegistered() },
                 { "showComingUp", cfg.ShowComingUp },
                 { "comingUpLibraryOnly", cfg.ComingUpLibraryOnly },
@@ -223,12 +223,12 @@ namespace ElneTo.UI
                     _pairMsgKind = "info";
                     PushState();
                     app.StartOAuthLogin(p,
-                        delegate(bool ok2, string text2, string kind2)
+                        delegate(bool ok, string text, string kind)
                         {
                             _pairBusy = false;
-                            _pairOk = ok2;
-                            _pairMsg = text2;
-                            _pairMsgKind = kind2;
+                            _pairOk = ok;
+                            _pairMsg = text;
+                            _pairMsgKind = kind;
                             PushState();
                         },
                         delegate(string note)
@@ -252,7 +252,7 @@ namespace ElneTo.UI
                     if (!SiteApiClient.IsUserToken(tok) || _qrBusy) return;
                     _qrBusy = true;
                     PushState();
-                    ThreadPool.QueueUserWorkItem(delegate(object worker)
+                    ThreadPool.QueueUserWorkItem(delegate(object state)
                     {
                         string code = SiteApiClient.CreateQrCode(site, tok);
                         app.OnUi(delegate
