@@ -222,7 +222,7 @@ namespace ElneTo
             }
             if (_ui.InvokeRequired)
             {
-                try { _ui.BeginInvoke((Delegate)a); } catch { }
+                try { _ui.BeginInvoke(a); } catch { }
             }
             else
             {

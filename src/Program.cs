@@ -80,7 +80,7 @@ namespace ElneTo
                         cfgSync.Current.CustomScanFolders, cfgSync.Current.IsLauncherEnabled);
                     gamesSync.RemoveAll(g => cfgSync.Current.IsGameIgnored(g.Title));
                     foreach (var g in gamesSync) g.LastPlayed = cfgSync.Current.GetLastPlayed(g.Title);
-                    var syncRes = new SiteApiClient().SyncGames(cfgSync.Current.SiteUrl, cfgSync.Current.Token, gamesSync, null, null, 0L);
+                    var syncRes = new SiteApiClient().SyncGames(cfgSync.Current.SiteUrl, cfgSync.Current.Token, gamesSync);
                     cfgSync.RecordSync(syncRes);
                     Console.WriteLine((syncRes.Ok ? "OK: " : "FAILED: ") + syncRes.Message);
                     return syncRes.Ok ? 0 : 1;

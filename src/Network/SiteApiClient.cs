@@ -153,8 +153,7 @@ namespace ElneTo.Network
                 body = JsonHelper.Serialize(new SyncPayload { Token = tok, Games = syncedGames, ColorTheme = colorTheme, FontId = fontId, ThemeUpdatedAt = themeUpdatedAt });
             }
             Send("POST", url, tok, body, 15000, out int status, out string json, out string netError);
-            var interpreted = InterpretSyncReply(status, json, netError, syncedGames.Count);
-            return interpreted;
+            return InterpretSyncReply(status, json, netError, syncedGames.Count);
         }
 
         // ----------------- Website login (OAuth-like device code) -----------------

@@ -110,7 +110,7 @@ namespace ElneTo.ProcessManagement {
                     }
                     
                     lock (_lock) {
-                        if ((object)CurrentGame != (object)currentGame) return;
+                        if (CurrentGame != currentGame) return;
                         CurrentGame = null;
                         _activeGames.Remove(currentGame.Title);
                         

@@ -109,7 +109,7 @@ namespace ElneTo.Scanner {
                 char c = (char)b;
                 if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') ||
                     c == '-' || c == '_' || c == '.') sb.Append(c);
-                else sb.Append('%').Append(((int)b).ToString("X2"));
+                else sb.Append('%').Append(b.ToString("X2"));
             }
             return sb.ToString();
         }

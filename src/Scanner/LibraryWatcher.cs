@@ -129,7 +129,6 @@ namespace ElneTo.Scanner
             // Default roots: Steam, Epic, Battle.net, GOG
             try
             {
-                var steamScanner = new SteamScanner();
                 string steamPath = null;
                 try
                 {

@@ -200,8 +200,7 @@ namespace ElneTo.UI
                     return;
                 }
 
-                var completed = _envTask.Status == TaskStatus.RanToCompletion && ReferenceEquals(_envTask.Result, dead);
-                if (completed)
+                if (_envTask.Status == TaskStatus.RanToCompletion && ReferenceEquals(_envTask.Result, dead))
                 {
                     _envTask = null;
                 }
