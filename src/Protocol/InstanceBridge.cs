@@ -22,7 +22,7 @@ namespace ElneTo.Protocol
     }
 
     /// <summary>
-    /// Local named pipe — forwards ghost:// links between launches (per Windows user).
+    /// Local named pipe — forwards elneto:// links between launches (per Windows user).
     /// </summary>
     public static class InstanceBridge
     {

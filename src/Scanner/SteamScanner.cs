@@ -68,7 +68,7 @@ namespace ElneTo.Scanner
                 }
             }
 
-            // 3. Registry Uninstall fallback (HKLM uninstall keys "Steam App <AppId>")
+            // Registry Uninstall fallback (HKLM uninstall keys "Steam App <AppId>")
             ScanRegistryUninstall(games, seenAppIds);
 
             Logger.Info($"Steam scan found {games.Count} games.");
