@@ -48,7 +48,7 @@ namespace ElneTo
                 var result = ProtocolManager.Handle(first, library);
                 if (!result.Ok && !string.IsNullOrEmpty(result.Message))
                     MessageBox.Show(result.Message, "ElneTo Companion",
-                        MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return result.Ok ? 0 : 1;
             }
 
@@ -121,7 +121,7 @@ namespace ElneTo
                         MessageBox.Show(
                             "ElneTo Companion is already running but is not responding.\n\n" +
                             "Close it from Task Manager (or sign out of Windows), then start it again.",
-                            "ElneTo Companion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                            "ElneTo Companion", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     return 0;
                 }

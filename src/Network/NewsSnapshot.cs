@@ -1,11 +1,15 @@
+using System;
+using System.Collections.Generic;
+using ElneTo.Common;
+
 namespace ElneTo.Network {
     public class NewsSnapshot {
-        public System.Nullable<System.DateTime> RefreshedAt;
+        public DateTime? RefreshedAt;
         public bool Refreshing;
         public bool Offline;
-        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElneTo.Common.NewsStory>> NewsByKey = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElneTo.Common.NewsStory>>();
-        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElneTo.Common.NewsStory>> PatchesByKey = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElneTo.Common.NewsStory>>();
-        public System.Collections.Generic.List<ElneTo.Common.NewsStory> Headlines = new System.Collections.Generic.List<ElneTo.Common.NewsStory>();
-        public System.Collections.Generic.List<ElneTo.Common.ReleaseReminder> Releases = new System.Collections.Generic.List<ElneTo.Common.ReleaseReminder>();
+        public Dictionary<string, List<NewsStory>> NewsByKey = new Dictionary<string, List<NewsStory>>();
+        public Dictionary<string, List<NewsStory>> PatchesByKey = new Dictionary<string, List<NewsStory>>();
+        public List<NewsStory> Headlines = new List<NewsStory>();
+        public List<ReleaseReminder> Releases = new List<ReleaseReminder>();
     }
 }

@@ -1,43 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using ElneTo.Common;
+
 namespace ElneTo.ProcessManagement {
-    public class ProcessWatcher : System.IDisposable {
-        private System.Threading.Timer _pollTimer;
-        private System.Collections.Generic.List<ElneTo.Common.DetectedGame> _library;
-        private readonly System.Collections.Generic.Dictionary<string, ElneTo.Common.DetectedGame> _processToGameMap;
-        private readonly System.Collections.Generic.HashSet<string> _runningProcesses;
+    public class ProcessWatcher : IDisposable {
+        private Timer _pollTimer;
+        private List<DetectedGame> _library;
+        private readonly Dictionary<string, DetectedGame> _processToGameMap;
+        private readonly HashSet<string> _runningProcesses;
 
         // Track active game titles to avoid repeated starts for same session
-        private readonly System.Collections.Generic.HashSet<string> _activeGames;
-        private readonly System.Collections.Generic.Dictionary<string, System.DateTime> _lastNotifiedTimes;
+        private readonly HashSet<string> _activeGames;
+        private readonly Dictionary<string, DateTime> _lastNotifiedTimes;
 
-        private ElneTo.Common.DetectedGame _currentGame;
+        private DetectedGame _currentGame;
 
         // Events
-        public event System.Action<ElneTo.Common.DetectedGame> GameStarted;
-        public event System.Action<ElneTo.Common.DetectedGame> GameStopped;
-        public ElneTo.Common.DetectedGame CurrentGame { get { lock(_lock){ return _currentGame; } } private set { lock(_lock){ _currentGame = value; } } }
+        public event Action<DetectedGame> GameStarted;
+        public event Action<DetectedGame> GameStopped;
+        public DetectedGame CurrentGame { get { lock(_lock){ return _currentGame; } } private set { lock(_lock){ _currentGame = value; } } }
 
         private readonly object _lock = new object();
 
         public ProcessWatcher() {
-            _processToGameMap = new System.Collections.Generic.Dictionary<string, ElneTo.Common.DetectedGame>(System.StringComparer.OrdinalIgnoreCase);
-            _runningProcesses = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-            _activeGames = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-            _lastNotifiedTimes = new System.Collections.Generic.Dictionary<string, System.DateTime>(System.StringComparer.OrdinalIgnoreCase);
+            _processToGameMap = new Dictionary<string, DetectedGame>(StringComparer.OrdinalIgnoreCase);
+            _runningProcesses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            _activeGames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            _lastNotifiedTimes = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         }
 
         /// Called when library is refreshed. Thread-safe.
-        public void UpdateLibrary(System.Collections.Generic.List<ElneTo.Common.DetectedGame> games) {
+        public void UpdateLibrary(List<DetectedGame> games) {
             lock (_lock) {
                 _library = games;
                 _processToGameMap.Clear();
                 foreach (var game in games) {
                     foreach (string p in game.ProcessNames) {
-                        if (!string.IsNullOrEmpty(p) && !ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(p))
+                        if (!string.IsNullOrEmpty(p) && !ProcessFilter.IsIgnoredExecutableOrProcess(p))
                             _processToGameMap[p] = game;
                     }
                     if (!string.IsNullOrEmpty(game.ExecutablePath)) {
-                        string exe = System.IO.Path.GetFileNameWithoutExtension(game.ExecutablePath);
-                        if (!string.IsNullOrEmpty(exe) && !ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(exe))
+                        string exe = Path.GetFileNameWithoutExtension(game.ExecutablePath);
+                        if (!string.IsNullOrEmpty(exe) && !ProcessFilter.IsIgnoredExecutableOrProcess(exe))
                             _processToGameMap[exe] = game;
                     }
                 }
@@ -46,7 +53,7 @@ namespace ElneTo.ProcessManagement {
 
         public void Start() {
             try {
-                System.Diagnostics.Process[] currentProcs = System.Diagnostics.Process.GetProcesses();
+                Process[] currentProcs = Process.GetProcesses();
                 try {
                     lock (_lock) {
                         foreach (var p in currentProcs) { try { _runningProcesses.Add(p.ProcessName); } catch {} }
@@ -57,7 +64,7 @@ namespace ElneTo.ProcessManagement {
             } catch {}
 
             int interval = 5000;
-            _pollTimer = new System.Threading.Timer(PollProcesses, null, interval, interval);
+            _pollTimer = new Timer(PollProcesses, null, interval, interval);
         }
 
         private void AdjustPollInterval() {
@@ -70,13 +77,13 @@ namespace ElneTo.ProcessManagement {
             } catch {}
         }
 
-        private bool IsGameProcessRunning(ElneTo.Common.DetectedGame game) {
+        private bool IsGameProcessRunning(DetectedGame game) {
             if (game == null) return false;
             foreach (string procName in game.ProcessNames) {
-                if (string.IsNullOrEmpty(procName) || ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(procName)) continue;
-                System.Diagnostics.Process[] procs = null;
+                if (string.IsNullOrEmpty(procName) || ProcessFilter.IsIgnoredExecutableOrProcess(procName)) continue;
+                Process[] procs = null;
                 try {
-                    procs = System.Diagnostics.Process.GetProcessesByName(procName);
+                    procs = Process.GetProcessesByName(procName);
                     if (procs != null && procs.Length > 0) {
                         return true;
                     }
@@ -85,11 +92,11 @@ namespace ElneTo.ProcessManagement {
                 }
             }
             if (!string.IsNullOrEmpty(game.ExecutablePath)) {
-                string exeName = System.IO.Path.GetFileNameWithoutExtension(game.ExecutablePath);
-                if (!string.IsNullOrEmpty(exeName) && !ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(exeName)) {
-                    System.Diagnostics.Process[] procs = null;
+                string exeName = Path.GetFileNameWithoutExtension(game.ExecutablePath);
+                if (!string.IsNullOrEmpty(exeName) && !ProcessFilter.IsIgnoredExecutableOrProcess(exeName)) {
+                    Process[] procs = null;
                     try {
-                        procs = System.Diagnostics.Process.GetProcessesByName(exeName);
+                        procs = Process.GetProcessesByName(exeName);
                         if (procs != null && procs.Length > 0) {
                             return true;
                         }
@@ -103,7 +110,7 @@ namespace ElneTo.ProcessManagement {
 
         private void PollProcesses(object state) {
             try {
-                ElneTo.Common.DetectedGame currentGame = CurrentGame;
+                DetectedGame currentGame = CurrentGame;
                 if (currentGame != null) {
                     if (IsGameProcessRunning(currentGame)) {
                         return;
@@ -118,7 +125,7 @@ namespace ElneTo.ProcessManagement {
                             if (!string.IsNullOrEmpty(p)) _runningProcesses.Remove(p);
                         }
                         if (!string.IsNullOrEmpty(currentGame.ExecutablePath)) {
-                            _runningProcesses.Remove(System.IO.Path.GetFileNameWithoutExtension(currentGame.ExecutablePath));
+                            _runningProcesses.Remove(Path.GetFileNameWithoutExtension(currentGame.ExecutablePath));
                         }
                         AdjustPollInterval();
                     }
@@ -126,13 +133,13 @@ namespace ElneTo.ProcessManagement {
                     return;
                 }
 
-                var currentRunning = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-                System.Diagnostics.Process[] procs = System.Diagnostics.Process.GetProcesses();
+                var currentRunning = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                Process[] procs = Process.GetProcesses();
                 try {
                     for (int i = 0; i < procs.Length; i++) {
                         try {
                             string name = procs[i].ProcessName;
-                            if (!ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(name)) {
+                            if (!ProcessFilter.IsIgnoredExecutableOrProcess(name)) {
                                 currentRunning.Add(name);
                             }
                         } catch {}
@@ -152,7 +159,7 @@ namespace ElneTo.ProcessManagement {
                 }
 
                 lock (_lock) {
-                    var stoppedProcesses = new System.Collections.Generic.List<string>();
+                    var stoppedProcesses = new List<string>();
                     foreach (var name in _runningProcesses) {
                         if (!currentRunning.Contains(name)) {
                             stoppedProcesses.Add(name);
@@ -162,7 +169,7 @@ namespace ElneTo.ProcessManagement {
                     foreach (var name in stoppedProcesses) {
                         _runningProcesses.Remove(name);
                         
-                        ElneTo.Common.DetectedGame stoppedGame;
+                        DetectedGame stoppedGame;
                         if (_processToGameMap.TryGetValue(name, out stoppedGame)) {
                             if (_activeGames.Contains(stoppedGame.Title)) {
                                 _activeGames.Remove(stoppedGame.Title);
@@ -184,7 +191,7 @@ namespace ElneTo.ProcessManagement {
                             }
                         }
                         if (!anyRunning && !string.IsNullOrEmpty(CurrentGame.ExecutablePath)) {
-                            string exe = System.IO.Path.GetFileNameWithoutExtension(CurrentGame.ExecutablePath);
+                            string exe = Path.GetFileNameWithoutExtension(CurrentGame.ExecutablePath);
                             if (!string.IsNullOrEmpty(exe) && currentRunning.Contains(exe)) {
                                 anyRunning = true;
                             }
@@ -201,15 +208,15 @@ namespace ElneTo.ProcessManagement {
                     foreach (var p in currentRunning) _runningProcesses.Add(p);
                     AdjustPollInterval();
                 }
-            } catch (System.Exception ex) {
-                ElneTo.Common.Logger.Warn("Error in PollProcesses: " + ex.Message);
+            } catch (Exception ex) {
+                Logger.Warn("Error in PollProcesses: " + ex.Message);
             }
         }
 
         private void HandleProcessStarted(string processName) {
-            if (string.IsNullOrEmpty(processName) || ElneTo.Common.ProcessFilter.IsIgnoredExecutableOrProcess(processName)) return;
+            if (string.IsNullOrEmpty(processName) || ProcessFilter.IsIgnoredExecutableOrProcess(processName)) return;
 
-            ElneTo.Common.DetectedGame matchedGame = null;
+            DetectedGame matchedGame = null;
             bool sameSession = false;
 
             lock (_lock) {
@@ -223,9 +230,9 @@ namespace ElneTo.ProcessManagement {
                     return;
                 }
 
-                System.DateTime lastTime;
+                DateTime lastTime;
                 if (_lastNotifiedTimes.TryGetValue(matchedGame.Title, out lastTime)) {
-                    if ((System.DateTime.Now - lastTime).TotalSeconds < 60) {
+                    if ((DateTime.Now - lastTime).TotalSeconds < 60) {
                         // A relaunch this soon goes on as the same session: watched, but not started again.
                         sameSession = true;
                     }
@@ -233,7 +240,7 @@ namespace ElneTo.ProcessManagement {
 
                 _activeGames.Add(matchedGame.Title);
                 if (!sameSession)
-                    _lastNotifiedTimes[matchedGame.Title] = System.DateTime.Now;
+                    _lastNotifiedTimes[matchedGame.Title] = DateTime.Now;
                 CurrentGame = matchedGame;
                 AdjustPollInterval();
             }
@@ -242,21 +249,21 @@ namespace ElneTo.ProcessManagement {
                 TriggerGameStarted(matchedGame);
         }
 
-        private void TriggerGameStarted(ElneTo.Common.DetectedGame game) {
-            ElneTo.Common.Logger.Info(string.Format("ProcessWatcher: Game STARTED -> {0} ({1})", game.Title, game.Launcher));
+        private void TriggerGameStarted(DetectedGame game) {
+            Logger.Info(string.Format("ProcessWatcher: Game STARTED -> {0} ({1})", game.Title, game.Launcher));
             var handler = GameStarted;
             if (handler != null) {
                 try { handler(game); }
-                catch (System.Exception ex) { ElneTo.Common.Logger.Error("Error in GameStarted handler", ex); }
+                catch (Exception ex) { Logger.Error("Error in GameStarted handler", ex); }
             }
         }
 
-        private void TriggerGameStopped(ElneTo.Common.DetectedGame game) {
-            ElneTo.Common.Logger.Info(string.Format("ProcessWatcher: Game STOPPED -> {0}", game.Title));
+        private void TriggerGameStopped(DetectedGame game) {
+            Logger.Info(string.Format("ProcessWatcher: Game STOPPED -> {0}", game.Title));
             var handler = GameStopped;
             if (handler != null) {
                 try { handler(game); }
-                catch (System.Exception ex) { ElneTo.Common.Logger.Error("Error in GameStopped handler", ex); }
+                catch (Exception ex) { Logger.Error("Error in GameStopped handler", ex); }
             }
         }
 

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
 using ElneTo.Common;
 
@@ -377,10 +374,10 @@ namespace ElneTo.Protocol
 
             try
             {
-                Logger.Info("Opening launcher target: " + uri + " | from: " + new System.Diagnostics.StackTrace(1, false).ToString().Replace("\r", "").Replace("\n", " <- ").Trim());
-                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(uri);
+                Logger.Info("Opening launcher target: " + uri + " | from: " + new StackTrace(1, false).ToString().Replace("\r", "").Replace("\n", " <- ").Trim());
+                ProcessStartInfo psi = new ProcessStartInfo(uri);
                 psi.UseShellExecute = true;
-                using (System.Diagnostics.Process.Start(psi))
+                using (Process.Start(psi))
                 {
                 }
                 return true;
