@@ -1,3 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using ElneTo.Common;
+using ElneTo.Network;
+
 namespace ElneTo.Scanner {
     public static class UpdateDetector {
         public const int NotesDays = 3;
@@ -20,47 +28,47 @@ namespace ElneTo.Scanner {
         }
 
         /// Reads every installed app's manifest from every Steam library folder.
-        public static System.Collections.Generic.List<SteamManifestState> ReadSteamManifests() {
-            var list = new System.Collections.Generic.List<SteamManifestState>();
+        public static List<SteamManifestState> ReadSteamManifests() {
+            var list = new List<SteamManifestState>();
             try {
                 string steamPath = SteamScanner.GetSteamPath();
                 if (string.IsNullOrEmpty(steamPath)) return list;
                 foreach (string lib in SteamScanner.GetLibraryFolders(steamPath)) {
-                    string steamApps = System.IO.Path.Combine(lib, "steamapps");
-                    if (!System.IO.Directory.Exists(steamApps)) continue;
-                    foreach (string acf in System.IO.Directory.GetFiles(steamApps, "appmanifest_*.acf")) {
+                    string steamApps = Path.Combine(lib, "steamapps");
+                    if (!Directory.Exists(steamApps)) continue;
+                    foreach (string acf in Directory.GetFiles(steamApps, "appmanifest_*.acf")) {
                         try {
-                            SteamManifestState m = ParseSteamManifest(System.IO.File.ReadAllText(acf));
+                            SteamManifestState m = ParseSteamManifest(File.ReadAllText(acf));
                             if (m != null) list.Add(m);
-                        } catch (System.Exception e) {
-                            ElneTo.Common.Logger.Warn("Could not read " + System.IO.Path.GetFileName(acf) + ": " + e.Message);
+                        } catch (Exception e) {
+                            Logger.Warn("Could not read " + Path.GetFileName(acf) + ": " + e.Message);
                         }
                     }
                 }
-            } catch (System.Exception ex) {
-                ElneTo.Common.Logger.Warn("Steam update check failed: " + ex.Message);
+            } catch (Exception ex) {
+                Logger.Warn("Steam update check failed: " + ex.Message);
             }
             return list;
         }
 
         // ---- the check itself -------------------------------------------------------
 
-        public static System.Collections.Generic.List<PendingUpdate> Find(System.Collections.Generic.List<ElneTo.Common.DetectedGame> library, ElneTo.Network.NewsSnapshot news, ElneTo.Common.AppConfig cfg, System.Collections.Generic.List<SteamManifestState> steam, long nowMs) {
-            var output = new System.Collections.Generic.List<PendingUpdate>();
+        public static List<PendingUpdate> Find(List<DetectedGame> library, NewsSnapshot news, AppConfig cfg, List<SteamManifestState> steam, long nowMs) {
+            var output = new List<PendingUpdate>();
             if (library == null) return output;
 
-            var bySteamId = new System.Collections.Generic.Dictionary<string, SteamManifestState>(System.StringComparer.OrdinalIgnoreCase);
+            var bySteamId = new Dictionary<string, SteamManifestState>(StringComparer.OrdinalIgnoreCase);
             if (steam != null) foreach (SteamManifestState m in steam) { if (m != null && !string.IsNullOrEmpty(m.AppId)) bySteamId[m.AppId] = m; }
 
             long freshCutoff = nowMs - NotesDays * 24L * 60 * 60 * 1000;
-            var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (ElneTo.Common.DetectedGame g in library) {
+            foreach (DetectedGame g in library) {
                 if (g == null || string.IsNullOrEmpty(g.Title) || string.IsNullOrEmpty(g.Launcher)) continue;
                 if (cfg != null && (cfg.IsGameMuted(g.Title) || cfg.IsGameIgnored(g.Title) || !cfg.IsLauncherEnabled(g.Launcher))) continue;
                 if (!seen.Add(g.Launcher + "|" + g.Title)) continue;
 
-                ElneTo.Common.NewsStory notes = NewestPatchNotes(g.Title, news);
+                NewsStory notes = NewestPatchNotes(g.Title, news);
                 SteamManifestState sm = null;
                 bool isSteam = g.Launcher == "steam" && !string.IsNullOrEmpty(g.AppId) && bySteamId.TryGetValue(g.AppId, out sm);
 
@@ -93,7 +101,7 @@ namespace ElneTo.Scanner {
             output.Sort(delegate(PendingUpdate a, PendingUpdate b) {
                 int ra = Rank(a.Kind); int rb = Rank(b.Kind);
                 if (ra != rb) return ra.CompareTo(rb);
-                return string.Compare(a.Title, b.Title, System.StringComparison.OrdinalIgnoreCase);
+                return string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase);
             });
             return output;
         }
@@ -102,30 +110,30 @@ namespace ElneTo.Scanner {
 
         /// The newest patch-note story attached to a game, or null. Stories come from the per-game
         /// patch feed and from patch-note headlines whose game matches the title.
-        public static ElneTo.Common.NewsStory NewestPatchNotes(string title, ElneTo.Network.NewsSnapshot news) {
+        public static NewsStory NewestPatchNotes(string title, NewsSnapshot news) {
             if (news == null || string.IsNullOrEmpty(title)) return null;
-            string key = ElneTo.Network.SiteKeys.KeyForTitle(title);
-            ElneTo.Common.NewsStory best = null;
-            System.Action<ElneTo.Common.NewsStory> take = delegate(ElneTo.Common.NewsStory s) {
-                if (s != null && !string.IsNullOrEmpty(s.Url) && ElneTo.Network.SiteApiClient.IsWebLink(s.Url) && (best == null || s.TimestampMs > best.TimestampMs)) best = s;
+            string key = SiteKeys.KeyForTitle(title);
+            NewsStory best = null;
+            Action<NewsStory> take = delegate(NewsStory s) {
+                if (s != null && !string.IsNullOrEmpty(s.Url) && SiteApiClient.IsWebLink(s.Url) && (best == null || s.TimestampMs > best.TimestampMs)) best = s;
             };
-            System.Collections.Generic.List<ElneTo.Common.NewsStory> list;
-            if (key != null && news.PatchesByKey != null && news.PatchesByKey.TryGetValue(key, out list)) { foreach (ElneTo.Common.NewsStory s in list) take(s); }
-            if (news.Headlines != null) foreach (ElneTo.Common.NewsStory s in news.Headlines) {
+            List<NewsStory> list;
+            if (key != null && news.PatchesByKey != null && news.PatchesByKey.TryGetValue(key, out list)) { foreach (NewsStory s in list) take(s); }
+            if (news.Headlines != null) foreach (NewsStory s in news.Headlines) {
                 if (s != null && s.IsPatchNote && !string.IsNullOrEmpty(s.GameTitle)
-                    && (string.Equals(s.GameTitle, title, System.StringComparison.OrdinalIgnoreCase) || (key != null && string.Equals(ElneTo.Network.SiteKeys.KeyForTitle(s.GameTitle), key, System.StringComparison.OrdinalIgnoreCase)))) take(s);
+                    && (string.Equals(s.GameTitle, title, StringComparison.OrdinalIgnoreCase) || (key != null && string.Equals(SiteKeys.KeyForTitle(s.GameTitle), key, StringComparison.OrdinalIgnoreCase)))) take(s);
             }
             return best;
         }
 
         /// A release date still ahead means there is no patch to install yet -- it is a pre-load.
-        public static bool IsUpcoming(string title, ElneTo.Network.NewsSnapshot news) {
+        public static bool IsUpcoming(string title, NewsSnapshot news) {
             if (news == null || news.Releases == null || string.IsNullOrEmpty(title)) return false;
-            string key = ElneTo.Network.SiteKeys.KeyForTitle(title);
-            foreach (ElneTo.Common.ReleaseReminder r in news.Releases) {
+            string key = SiteKeys.KeyForTitle(title);
+            foreach (ReleaseReminder r in news.Releases) {
                 if (r == null || r.DaysRemaining <= 0 || string.IsNullOrEmpty(r.GameTitle)) continue;
-                if (string.Equals(r.GameTitle, title, System.StringComparison.OrdinalIgnoreCase)) return true;
-                if (key != null && string.Equals(ElneTo.Network.SiteKeys.KeyForTitle(r.GameTitle), key, System.StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(r.GameTitle, title, StringComparison.OrdinalIgnoreCase)) return true;
+                if (key != null && string.Equals(SiteKeys.KeyForTitle(r.GameTitle), key, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
@@ -134,17 +142,17 @@ namespace ElneTo.Scanner {
             if (bytes <= 0) return null;
             double v = bytes; string[] units = { "B", "KB", "MB", "GB", "TB" }; int i = 0;
             while (v >= 1024 && i < units.Length - 1) { v /= 1024; i++; }
-            return v.ToString(i >= 3 ? "0.0" : "0", System.Globalization.CultureInfo.InvariantCulture) + " " + units[i];
+            return v.ToString(i >= 3 ? "0.0" : "0", CultureInfo.InvariantCulture) + " " + units[i];
         }
 
         static string Value(string acf, string key) {
-            var m = System.Text.RegularExpressions.Regex.Match(acf, "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s+\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var m = Regex.Match(acf, "\"" + Regex.Escape(key) + "\"\\s+\"([^\"]*)\"", RegexOptions.IgnoreCase);
             return m.Success ? m.Groups[1].Value : null;
         }
 
         static long Num(string s) {
             long v;
-            return string.IsNullOrEmpty(s) || !long.TryParse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out v) ? 0 : v;
+            return string.IsNullOrEmpty(s) || !long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? 0 : v;
         }
     }
 }
