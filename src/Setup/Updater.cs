@@ -16,8 +16,6 @@ namespace ElneTo.Setup
 
         public const string SigPath = SetupPath + ".sig";
 
-        public const string ReleaseHost = "https://releases.example/";
-
         public const string UpdatePublicKey =
             "<RSAKeyValue>" +
             "<Modulus>6K3dD+rSSJhCIq6ZcNWa9Yn27ONzmVYt5ck5McfRUTe351gaJyjg4rQXjUlCsnvNzSHgnkgf" +
@@ -30,13 +28,6 @@ namespace ElneTo.Setup
 
         public const long MaxDownloadBytes = 100L * 1024L * 1024L; 
         public const string InstallerProductName = "ElneTo Companion";
-
-        public static string UpdateUrl()
-        {
-            var dev = Environment.GetEnvironmentVariable("WN_DEV_UPDATE_SITE");
-            if (string.IsNullOrEmpty(dev)) return ReleaseHost + "MelleVexSetup.exe";
-            return SetupUrl(dev);
-        }
 
         public static bool SignatureValid(string file, string sigBase64)
         {
